@@ -8,8 +8,8 @@ using DG.Tweening;
 using ProgressRadialBehaviour = ProgressBar.ProgressRadialBehaviour;
 using RacingGameKit;
 using RacingGameKit.Helpers;
-using RGKGameKit;
-using RGKGameKit.Entites;
+using TELVERIAGameKit;
+using TELVERIAGameKit.Entites;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
@@ -111,7 +111,7 @@ public class MatchScene : MonoBehaviour
 
     private bool gameStarted = false;
 
-    private ProgressRadialBehaviour radiaBehaviour;
+    [SerializeField] private ProgressRadialBehaviour radiaBehaviour;
 
     private Text matchTimeText;
 
@@ -188,7 +188,8 @@ public class MatchScene : MonoBehaviour
     private string clientIP = "127.0.0.1";
     private int clientPort = 8721;
 
-    private string serverIP = "203.0.113.10";
+    [SerializeField] private string serverIP = "203.0.113.10";
+    [SerializeField] private string webURL = "http://203.0.113.10/bikegame/index.php";
     private int serverPort = 8084;
 
     private int matchPort = 8084;
@@ -769,6 +770,7 @@ public class MatchScene : MonoBehaviour
         agent.PlayerOfflineHandler += playerOfflineHandler;
 
         handlePlayerGameData = (data => { });
+        agent.GameDataHandler += data => handlePlayerGameData(data);
 
 
         gameDataPackage.ByteData = new byte[88];
@@ -872,7 +874,7 @@ public class MatchScene : MonoBehaviour
 
         dashboard = dashboardTransform.GetComponent<HeadDashboard>();
 
-        dashboard.exitBtn.onClick.AddListener(delegate { });
+        dashboard.exitBtn.onClick.AddListener(delegate { showCloseDialog(); });
 
 
         timer = updateFreq;
@@ -906,6 +908,8 @@ public class MatchScene : MonoBehaviour
         GetSpawnpoints();
 
         topRankController2 = topRankContent.GetComponent<TopRankControl2>();
+
+        initNetwork();
     }
 
     void VrInput_OnClick () {
@@ -1118,6 +1122,7 @@ public class MatchScene : MonoBehaviour
             rr.loopTime = user.loopTime;
             StartCoroutine(GameStartAction());
             currentGamePlayer = gamePlayer;
+            MatchJudge.getInstance().MainPlayer = gamePlayer;
         }
         else
         {
@@ -2901,13 +2906,14 @@ public class MatchScene : MonoBehaviour
     {
         WWW www =
             new WWW(
-                "http://203.0.113.10/bikegame/index.php?t=getMessage=" +
+                webURL + "?t=getMessage=" +
                 GameDataManager.getInstance().MatchID);
 
         yield return www;
 
         if (www.isDone)
         {
+            notice.GetComponent<Text>().text = www.text;
         }
     }
 
@@ -3968,7 +3974,7 @@ public class MatchScene : MonoBehaviour
 
         WWW act =
             new WWW(
-                "http://203.0.113.10/bikegame/index.php?t=addQXRecord",
+                webURL + "?t=addQXRecord",
                 form);
 
         yield return (act);
