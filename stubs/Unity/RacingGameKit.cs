@@ -43,17 +43,11 @@ namespace RacingGameKit.Helpers
 
         private List<Node> nodes = new List<Node>();
         private bool closed;
-        private bool running;
-        private float current;
-        private eWrapMode wrap;
-        private OnEndCallback onEnd;
 
         public void Reset()
         {
             nodes.Clear();
             closed = false;
-            running = false;
-            current = 0;
         }
 
         public void AddPoint(Vector3 pos, Quaternion quat, float timeInSeconds, Vector2 easeInOut)
@@ -67,12 +61,9 @@ namespace RacingGameKit.Helpers
             nodes.Add(new Node { point = nodes[0].point, time = joiningPointTime });
         }
 
+        // The game only samples the curve (GetHermiteAtTime); nothing moves along it here.
         public void StartInterpolation(OnEndCallback endCallback, bool bRotations, eWrapMode mode)
         {
-            onEnd = endCallback;
-            wrap = mode;
-            current = 0;
-            running = nodes.Count > 1;
         }
 
         private Vector3 Point(int i)
@@ -96,24 +87,6 @@ namespace RacingGameKit.Helpers
             Vector3 t1 = (p2 - p0) * 0.5f, t2 = (p3 - p1) * 0.5f;
             float u2 = u * u, u3 = u2 * u;
             return p1 * (2 * u3 - 3 * u2 + 1) + p2 * (-2 * u3 + 3 * u2) + t1 * (u3 - 2 * u2 + u) + t2 * (u3 - u2);
-        }
-
-        private void Update()
-        {
-            if (!running) return;
-            float end = nodes[nodes.Count - 1].time;
-            current += Time.deltaTime;
-            if (current >= end)
-            {
-                if (wrap == eWrapMode.LOOP && end > 0) current %= end;
-                else
-                {
-                    current = end;
-                    running = false;
-                }
-            }
-            transform.position = GetHermiteAtTime(current);
-            if (!running && onEnd != null) onEnd();
         }
     }
 }

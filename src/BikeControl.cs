@@ -1,0 +1,66 @@
+// A rider's bike: rides kinematically along _WayPointManager's loop at the device speed (km/h).
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BikeControl : MonoBehaviour
+{
+    public bool activeControl;
+    public bool Stopped = true;
+    public bool gameStarted = true;
+    public float steer;
+    public float speed;
+    public float throttle;
+    public float deviceSpeed;
+    public float cad;
+    public float slope;
+
+    private List<Transform> points;
+    private int section;
+
+    public bool stoped
+    {
+        get { return Stopped; }
+        set { Stopped = value; }
+    }
+
+    void Start()
+    {
+        points = GameObject.Find("_WayPointManager").GetComponent<WayPointManager>().GetWaypoints();
+        section = WayPointManager.SectionIndex(points, transform.position);
+    }
+
+    public void ChangeBikeData(float throttle, float speed, float cadence)
+    {
+        this.throttle = throttle;
+        deviceSpeed = speed;
+        cad = cadence;
+    }
+
+    void Update()
+    {
+        speed = activeControl && !Stopped && gameStarted ? deviceSpeed : 0;
+        Vector3 position = transform.position;
+        float step = speed / 3.6f * Time.deltaTime;
+        while (step > 0)
+        {
+            Vector3 next = points[(section + 1) % points.Count].position;
+            float left = Vector3.Distance(position, next);
+            if (left > step)
+            {
+                position = Vector3.MoveTowards(position, next, step);
+                break;
+            }
+            position = next;
+            step -= left;
+            section = (section + 1) % points.Count;
+        }
+        Vector3 way = points[(section + 1) % points.Count].position - points[section].position;
+        float run = Mathf.Sqrt(way.x * way.x + way.z * way.z);
+        slope = run > 0 ? way.y / run : 0;
+        if (speed > 0)
+        {
+            transform.position = position;
+            transform.forward = way;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// The rider's device panel: shows its player's current slope.
+using DorvoMex.Race;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace DorvoMex.Display
+{
+    public class DeviceView : MonoBehaviour
+    {
+        public Text slopeText;
+        public GamePlayer Player;
+
+        public void ChangeSlop()
+        {
+            slopeText.text = string.Format("{0}%", Mathf.RoundToInt(Player.Slop * 100));
+        }
+    }
+}
