@@ -13,9 +13,9 @@ public static class StandIns
         RaceServer race = new RaceServer();
         List<string> riderSpecs = new List<string>();
         int webPort = 8090;
-        for (int i = 0; i + 1 < args.Length; i += 2)
+        for (int i = 0; i < args.Length; i += 2)
         {
-            string v = args[i + 1];
+            string v = i + 1 < args.Length ? args[i + 1] : "";
             switch (args[i])
             {
                 case "--match": race.MatchId = int.Parse(v); break;
@@ -31,7 +31,10 @@ public static class StandIns
                 case "--game-status": race.GameStatus = int.Parse(v); break;
                 case "--web-port": webPort = int.Parse(v); break;
                 case "--rider": riderSpecs.Add(v); break;
-                default: Console.WriteLine("unknown option " + args[i]); return;
+                default:
+                    Console.WriteLine("options: --match --type --loops --miles --start-model --start-in --creator --distance"
+                        + " --status --max --game-status --web-port <n>, --rider userId:nickname:cloth:devices:matchId:matchType (repeatable)");
+                    return;
             }
         }
         race.Riders = riderSpecs.Select(s => ParseRider(s, race.MatchId, race.MatchType)).ToList();

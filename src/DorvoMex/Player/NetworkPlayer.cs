@@ -391,8 +391,8 @@ namespace DorvoMex.Player
                     this.Player.user.power = 0;
                     this.Player.user.heart = 0;
                 }
-                UpdatePosition();
             }
+            UpdatePosition();
 
             // 高程显示, 查看高程
             this.Player.Altitdue = this.transform.position.y;
