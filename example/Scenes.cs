@@ -66,6 +66,7 @@ public static class Scenes
         Set(ms, "StartTimer", ms.startTimer);
         Set(ms, "startGameBtn", Btn("StartGameBtn", ms.gameInfoPanel, ms.StartGameAction, false));
         Set(ms, "reStartGameBtn", Btn("RestartGameBtn", ms.gameInfoPanel, ms.RestartGame, false));
+        Btn("RoleBtn", ms.gameInfoPanel, ms.ShowRoleSelector);
 
         HeadDashboard dashboard = Add<HeadDashboard>("Dashboard", canvas);
         Wire(dashboard, "");
@@ -94,16 +95,20 @@ public static class Scenes
         Set(ms, "gameOverPrefab", ResultPrefab());
 
         Transform selector = Go("RoleSelector", canvas, Vector3.zero, false);
+        Add<Text>("RoleSelectorText", selector).text = "选择角色: 骑手 / 观众";
         Btn("RacerBtn", selector, ms.EntryWithRacer);
         Btn("ObserverBtn", selector, ms.EntryWithOb);
         Set(ms, "roleSelector", selector);
 
         ms.closeDialog = Go("CloseDialog", canvas, Vector3.zero, false).gameObject;
+        Add<Text>("CloseDialogText", ms.closeDialog.transform).text = "确定退出比赛?";
         Btn("CloseConfirmBtn", ms.closeDialog.transform, ms.CloseAppAction);
         Btn("CloseCancelBtn", ms.closeDialog.transform, ms.cancleCloseApp);
 
         ms.networkDialog = Go("NetworkDialog", canvas, Vector3.zero, false).gameObject;
+        Add<Text>("NetworkDialogText", ms.networkDialog.transform).text = "网络连接已断开";
         Btn("ReconnectBtn", ms.networkDialog.transform, ms.reconnect);
+        Btn("NetworkExitBtn", ms.networkDialog.transform, ms.closeAppWithoutNetwork);
 
         InfoDialog info = Add<InfoDialog>("InfoDialog", canvas);
         info.gameObject.SetActive(false);
@@ -118,6 +123,7 @@ public static class Scenes
         ms.BikerPrefabs = new List<GameObject> { prefab1, prefab2, prefab3 };
         ms._wayPointManager = GameObjectNamed("_WayPointManager").transform;
         ms.FinishPoint = GameObjectNamed("FinishPoint");
+        ms.IsCircular = true;
         ms.singlePlayerPosition = spawns.GetChild(0).position;
         ms.singlePlayerRotation = spawns.GetChild(0).rotation;
         Set(ms, "serverIP", host);
