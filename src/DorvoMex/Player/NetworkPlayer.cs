@@ -378,9 +378,8 @@ namespace DorvoMex.Player
                 loopTime += Time.deltaTime;
                 this.Player.user.raceTime = MatchJudge.getInstance().RaceTime;
                 this.Player.raceTime = this.Player.user.raceTime;
-                // The timer is set to 2 whenever data arrives or is sent. If neither happens for
-                // over two seconds, the displayed speed, cadence, power and heart rate drop to
-                // zero.
+                // The timer is set to 2 whenever data arrives. If none arrives for over two
+                // seconds, the displayed speed, cadence, power and heart rate drop to zero.
                 playerDataSendTimer -= Time.deltaTime;
                 if (playerDataSendTimer < 0)
                 {
@@ -608,9 +607,6 @@ namespace DorvoMex.Player
             gameDataPackage.populateNetPackage();
             gameDataPackage.netPackageBytes(dataPackage);
             agent.NetworkManager.SendServerMessage(dataPackage);
-
-            // After its own send, the local stats are not zeroed for two more seconds.
-            playerDataSendTimer = 2;
         }
 
         private void SendUserPosition()
@@ -881,8 +877,8 @@ namespace DorvoMex.Player
         {
             this.Player.Altitdue = this.transform.position.y;        //切换坡度时，更改高程
             // The slope is read at the current index before the increment. So the first altitude
-            // point applies slope 0, the next slope 1, and so on. The index must stay within the
-            // manager's point count.
+            // point applies slope 0, the next slope 1, and so on, lap after lap (the manager wraps
+            // the index).
             this.Player.Slop = altitudePointManager.Slope(this.Player.AltitdueIndex);
             this.Player.AltitdueIndex++;
             deviceView.ChangeSlop();
