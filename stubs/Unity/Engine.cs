@@ -559,7 +559,7 @@ namespace UnityEngine
                 foreach (Component c in go.components)
                 {
                     if (c is Collider col && col.isTrigger) colliders.Add(col);
-                    else if (FindMethod(c.GetType(), "OnTriggerEnter", 1) != null) receiver = true;
+                    else if (c is MonoBehaviour mb && mb.started && FindMethod(c.GetType(), "OnTriggerEnter", 1) != null) receiver = true;
                 }
                 if (receiver) receivers.Add(go);
             }
