@@ -3355,6 +3355,7 @@ public class MatchScene : MonoBehaviour
         playerTable.Clear();
 
         RaceTime = 0;
+        racerDistance = 0;
         IsRaceStared = false;
         IsRaceFinished = false;
         gameStarted = false;
@@ -3362,6 +3363,7 @@ public class MatchScene : MonoBehaviour
         showMatchTime = false;
 
         gameInfoPanel.gameObject.SetActive(true);
+        rankUserListPanel.gameObject.SetActive(true);
         gameOver.gameObject.SetActive(false);
 
         rankUserController.Clear();

@@ -18,6 +18,7 @@ public sealed class Stage : IDisposable
     public readonly RecordWebServer Web = new RecordWebServer();
     private readonly StringWriter screen = new StringWriter();
     private readonly TextWriter console = Console.Out;
+    private readonly TextWriter screenOut;
 
     // riders: "userId:nickname:cloth:devices:matchId:matchType", as the stand-ins' command line takes them.
     public Stage(RaceServer server, params string[] riders)
@@ -26,13 +27,14 @@ public sealed class Stage : IDisposable
         GameDataManager data = GameDataManager.getInstance();
         data.PlayerList.Clear();
         data.CurrentPlayer = null;
-        data.MatchInfo = null;
+        data.MatchInfo = new GameDataManager().MatchInfo;
+        data.MatchID = 0;
         data.Speed = data.Cadence = data.Heart = data.Power = 0;
         MatchJudge.getInstance().MainPlayer = null;
         NetworkManager.getInstance().Close();
         typeof(NetworkManager).GetField("ReceiviedEvent", BindingFlags.Instance | BindingFlags.NonPublic)
             .SetValue(NetworkManager.getInstance(), null);
-        Console.SetOut(TextWriter.Synchronized(screen));
+        Console.SetOut(screenOut = TextWriter.Synchronized(screen));
         Server = server;
         Server.Riders = riders.Select(r => StandIns.ParseRider(r, server.MatchId, server.MatchType)).ToList();
         Server.Start();
@@ -41,7 +43,8 @@ public sealed class Stage : IDisposable
         Web.Start();
     }
 
-    public string Screen => screen.ToString();
+    // Read under the writer's own lock: the stand-ins' threads write while the test reads.
+    public string Screen { get { lock (screenOut) return screen.ToString(); } }
 
     public void Until(Func<bool> done, double seconds = 10)
     {

@@ -15,7 +15,7 @@ namespace TELVERIAGameKit
         }
 
         public int FixedSeconds { get; set; }
-        public MatchInfo MatchInfo { get; set; }
+        public MatchInfo MatchInfo { get; set; } = new MatchInfo();
         public DateTime MatchTime { get; set; }
         public int MatchID { get; set; }
         public string ServerIP { get; set; }

@@ -55,8 +55,9 @@ public class DeviceLink
             {
                 client = listener.AcceptTcpClient();
             }
-            catch (SocketException)
+            catch (Exception)
             {
+                // Stopped; a stop between two accepts throws InvalidOperationException, not SocketException.
                 return;
             }
             lock (clients)

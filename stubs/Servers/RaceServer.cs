@@ -34,6 +34,7 @@ public class RaceServer
         public RankUser User;
         public bool Observer;
         public int WayManager;
+        public float LapTimer;
     }
 
     private readonly object gate = new object();
@@ -102,8 +103,9 @@ public class RaceServer
             {
                 client = listener.AcceptTcpClient();
             }
-            catch (SocketException)
+            catch (Exception)
             {
+                // Stopped; a stop between two accepts throws InvalidOperationException, not SocketException.
                 return;
             }
             Conn c = new Conn { Client = client, Stream = client.GetStream() };
@@ -205,20 +207,7 @@ public class RaceServer
                 Send(c, MessageType.CMD_3D_GAME_RANK, Resp(1, Ranking()));
                 break;
             case 610:
-                float lap = NetPackage.readFloat(d, 4);
-                if (c.User != null && (c.User.loopTime == 0 || lap < c.User.loopTime))
-                {
-                    c.User.loopTime = lap;
-                }
-                Send(c, MessageType.CMD_3D_GAME_LOOP_FINISHED, Resp(1, Records(c.UserId)));
-                if (MatchType == 2)
-                {
-                    List<FinalRankUser> records = Records(c.UserId).records;
-                    foreach (Conn o in Entered())
-                    {
-                        Send(o, MessageType.CMD_GM_GAME_LOOP_RANK, Resp(1, records));
-                    }
-                }
+                LapFinished(c, NetPackage.readFloat(d, 4));
                 break;
             case 624:
                 Send(c, MessageType.CMD_3D_GAME_RECORDS, Resp(1, Records(c.UserId)));
@@ -251,6 +240,7 @@ public class RaceServer
         if (status == 1)
         {
             c.User = NewUser(c.UserId, req.devices);
+            c.LapTimer = 0;
             c.Observer = observer;
         }
         EntryGameData data = new EntryGameData();
@@ -284,6 +274,13 @@ public class RaceServer
             u.heart = NetPackage.readInt32(d, 64);
             u.raceTime = NetPackage.readFloat(d, 68);
             u.power = NetPackage.readInt32(d, 72);
+            // The race scene reports laps only through its lap timer (offset 76): back to 0 means a lap ended.
+            float timer = NetPackage.readFloat(d, 76);
+            if (timer < c.LapTimer)
+            {
+                LapFinished(c, c.LapTimer);
+            }
+            c.LapTimer = timer;
         }
         else
         {
@@ -313,6 +310,23 @@ public class RaceServer
         CheckStop();
     }
 
+    private void LapFinished(Conn c, float lap)
+    {
+        if (c.User != null && (c.User.loopTime == 0 || lap < c.User.loopTime))
+        {
+            c.User.loopTime = lap;
+        }
+        Send(c, MessageType.CMD_3D_GAME_LOOP_FINISHED, Resp(1, Records(c.UserId)));
+        if (MatchType == 2)
+        {
+            List<FinalRankUser> records = Records(c.UserId).records;
+            foreach (Conn o in Entered())
+            {
+                Send(o, MessageType.CMD_GM_GAME_LOOP_RANK, Resp(1, records));
+            }
+        }
+    }
+
     private void CheckStop()
     {
         List<RankUser> riders = RidersEntered();
@@ -321,15 +335,23 @@ public class RaceServer
             return;
         }
         stopped = true;
-        GameFinishedInfo info = new GameFinishedInfo { ranking = Ranking() };
         foreach (Conn r in Entered())
         {
             Send(r, MessageType.CMD_GM_GAME_STOP, null);
         }
-        foreach (Conn r in Entered())
+        // The final ranking follows a second later, as a real server sends it once the riders have stopped.
+        new Thread(() =>
         {
-            Send(r, MessageType.CMD_GM_GAME_FINISHED, Resp(1, info));
-        }
+            Thread.Sleep(1000);
+            lock (gate)
+            {
+                GameFinishedInfo info = new GameFinishedInfo { ranking = Ranking() };
+                foreach (Conn r in Entered())
+                {
+                    Send(r, MessageType.CMD_GM_GAME_FINISHED, Resp(1, info));
+                }
+            }
+        }) { IsBackground = true }.Start();
     }
 
     private void StartRace()
