@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
-        public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -411,14 +410,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in coroutines)
-            {
-                if (ReferenceEquals(co.owner, owner)) co.done = true;
-            }
-        }
-
         private static void Step(Coroutine co)
         {
             while (true)
@@ -499,17 +490,8 @@ namespace UnityEngine
         {
             foreach (InvokeEntry e in invokes)
             {
-                if (ReferenceEquals(e.owner, owner) && (method == null || e.method == method)) e.cancelled = true;
+                if (ReferenceEquals(e.owner, owner) && e.method == method) e.cancelled = true;
             }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in invokes)
-            {
-                if (!e.cancelled && ReferenceEquals(e.owner, owner) && e.method == method) return true;
-            }
-            return false;
         }
 
         private static void RunInvokes()

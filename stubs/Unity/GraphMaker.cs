@@ -33,8 +33,7 @@ public class WMG_Series : MonoBehaviour
     public enum areaShadingTypes
     {
         None,
-        Solid,
-        Gradient
+        Solid
     }
 
     public bool hidePoints;
@@ -84,15 +83,5 @@ public class WMG_List<T>
     public void SetList(IEnumerable<T> items)
     {
         list = new List<T>(items);
-    }
-
-    public void Add(T item)
-    {
-        list.Add(item);
-    }
-
-    public void Clear()
-    {
-        list.Clear();
     }
 }

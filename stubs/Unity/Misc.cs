@@ -186,17 +186,13 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            this.url = url;
             Fetch(() => client.GetAsync(url));
         }
 
         public WWW(string url, WWWForm form)
         {
-            this.url = url;
             Fetch(() => client.PostAsync(url, new FormUrlEncodedContent(form.fields)));
         }
-
-        public string url { get; }
 
         public bool isDone => done;
 
@@ -268,13 +264,6 @@ namespace UnityEngine
         }
     }
 
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-
-        public bool isKinematic { get; set; }
-    }
-
     public class AndroidJavaObject
     {
         public AndroidJavaObject(string className, params object[] args)
@@ -320,11 +309,6 @@ namespace UnityEngine.SceneManagement
             var op = new AsyncOperation();
             Engine.QueueLoad(sceneBuildIndex, op);
             return op;
-        }
-
-        public static void LoadScene(int sceneBuildIndex)
-        {
-            Engine.QueueLoad(sceneBuildIndex, new AsyncOperation());
         }
     }
 }

@@ -21,11 +21,6 @@ namespace UnityEngine
             return o is null || o.destroyed;
         }
 
-        public static implicit operator bool(Object o)
-        {
-            return !Dead(o);
-        }
-
         public static bool operator ==(Object x, Object y)
         {
             bool xd = Dead(x), yd = Dead(y);
@@ -201,24 +196,11 @@ namespace UnityEngine
             foreach (Transform child in transform.children) child.gameObject.Collect(type, into);
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            T[] all = GetComponentsInChildren<T>();
-            return all.Length > 0 ? all[0] : default;
-        }
-
         public Component[] GetComponentsInChildren(Type type)
         {
             var list = new List<Component>();
             Collect(type, list);
             return list.ToArray();
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            var list = new List<Component>();
-            Collect(typeof(T), list);
-            return list.ConvertAll(c => (T)(object)c).ToArray();
         }
 
         public static GameObject Find(string name)
@@ -251,30 +233,14 @@ namespace UnityEngine
             set { m_gameObject.name = value; }
         }
 
-        public string tag
-        {
-            get { return m_gameObject.tag; }
-            set { m_gameObject.tag = value; }
-        }
-
         public T GetComponent<T>()
         {
             return m_gameObject.GetComponent<T>();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return m_gameObject.GetComponentInChildren<T>();
-        }
-
         public Component[] GetComponentsInChildren(Type type)
         {
             return m_gameObject.GetComponentsInChildren(type);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return m_gameObject.GetComponentsInChildren<T>();
         }
     }
 
@@ -293,16 +259,6 @@ namespace UnityEngine
             return Engine.StartCoroutine(this, routine);
         }
 
-        public void StopAllCoroutines()
-        {
-            Engine.StopCoroutines(this);
-        }
-
-        public void Invoke(string methodName, float time)
-        {
-            Engine.AddInvoke(this, methodName, time, -1f);
-        }
-
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             Engine.AddInvoke(this, methodName, time, repeatRate);
@@ -311,16 +267,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName)
         {
             Engine.CancelInvokes(this, methodName);
-        }
-
-        public void CancelInvoke()
-        {
-            Engine.CancelInvokes(this, null);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return Engine.IsInvoking(this, methodName);
         }
 
         public static void print(object message)

@@ -27,8 +27,7 @@ namespace RacingGameKit.Helpers
 {
     public enum eWrapMode
     {
-        ONCE,
-        LOOP
+        ONCE
     }
 
     public delegate void OnEndCallback();

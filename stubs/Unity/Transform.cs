@@ -37,11 +37,6 @@ namespace UnityEngine
             get { return rotation * Vector3.up; }
         }
 
-        public Vector3 right
-        {
-            get { return rotation * new Vector3(1, 0, 0); }
-        }
-
         public Transform parent
         {
             get { return m_parent; }
@@ -107,11 +102,6 @@ namespace UnityEngine
         {
             Vector3 dir = worldPosition - position;
             if (dir.sqrMagnitude > 0) rotation = Quaternion.LookRotation(dir, Vector3.up);
-        }
-
-        public void Translate(Vector3 translation)
-        {
-            position += rotation * translation;
         }
     }
 

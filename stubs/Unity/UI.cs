@@ -20,11 +20,6 @@ namespace UnityEngine.Events
             calls.Remove(call);
         }
 
-        public void RemoveAllListeners()
-        {
-            calls.Clear();
-        }
-
         public void Invoke()
         {
             foreach (UnityAction call in calls.ToArray()) call();
@@ -44,10 +39,6 @@ namespace UnityEngine.UI
     public class Image : MonoBehaviour
     {
         public Sprite sprite { get; set; }
-
-        public Color color { get; set; } = Color.white;
-
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Button : MonoBehaviour
