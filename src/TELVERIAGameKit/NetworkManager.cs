@@ -203,7 +203,15 @@ namespace TELVERIAGameKit
             EventHandler<NetworkManagerEventArgs> handler = ReceiviedEvent;
             if (handler != null)
             {
-                handler(this, args);
+                // As in Unity, a handler's exception on a reading thread is logged, not fatal.
+                try
+                {
+                    handler(this, args);
+                }
+                catch (Exception e)
+                {
+                    Debug.Log(e);
+                }
             }
         }
     }

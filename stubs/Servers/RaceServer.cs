@@ -98,17 +98,17 @@ public class RaceServer
     {
         while (true)
         {
-            TcpClient client;
+            Conn c;
             try
             {
-                client = listener.AcceptTcpClient();
+                TcpClient client = listener.AcceptTcpClient();
+                c = new Conn { Client = client, Stream = client.GetStream() };
             }
             catch (Exception)
             {
                 // Stopped; a stop between two accepts throws InvalidOperationException, not SocketException.
                 return;
             }
-            Conn c = new Conn { Client = client, Stream = client.GetStream() };
             lock (gate)
             {
                 c.SessionId = ++lastSession;

@@ -62,8 +62,15 @@ public class RecordWebServer
                 answer = "Notice for match " + id + ": ride fair";
             }
             byte[] body = Encoding.UTF8.GetBytes(answer);
-            ctx.Response.OutputStream.Write(body, 0, body.Length);
-            ctx.Response.Close();
+            try
+            {
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            }
+            catch (Exception)
+            {
+                // The game went away before the answer.
+            }
         }
     }
 }
