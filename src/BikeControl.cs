@@ -54,13 +54,12 @@ public class BikeControl : MonoBehaviour
             step -= left;
             section = (section + 1) % points.Count;
         }
-        Vector3 way = points[(section + 1) % points.Count].position - points[section].position;
-        float run = Mathf.Sqrt(way.x * way.x + way.z * way.z);
-        slope = run > 0 ? way.y / run : 0;
+        Vector3 from = points[section].position, to = points[(section + 1) % points.Count].position;
+        slope = WayPointManager.Slope(from, to);
         if (speed > 0)
         {
             transform.position = position;
-            transform.forward = way;
+            transform.forward = to - from;
         }
     }
 }

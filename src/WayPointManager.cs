@@ -37,6 +37,13 @@ public class WayPointManager : MonoBehaviour
         return Vector3.Distance(position, a + way * t);
     }
 
+    // The rise over the horizontal run from a to b (0 when b is straight above a).
+    public static float Slope(Vector3 a, Vector3 b)
+    {
+        float run = Mathf.Sqrt((b.x - a.x) * (b.x - a.x) + (b.z - a.z) * (b.z - a.z));
+        return run > 0 ? (b.y - a.y) / run : 0;
+    }
+
     public float TotalMiles()
     {
         List<Transform> points = GetWaypoints();

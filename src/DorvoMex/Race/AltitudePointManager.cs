@@ -7,10 +7,8 @@ namespace DorvoMex.Race
     {
         public float Slope(int index)
         {
-            Vector3 a = transform.GetChild(index % transform.childCount).position;
-            Vector3 b = transform.GetChild((index + 1) % transform.childCount).position;
-            float run = Mathf.Sqrt((b.x - a.x) * (b.x - a.x) + (b.z - a.z) * (b.z - a.z));
-            return run > 0 ? (b.y - a.y) / run : 0;
+            return WayPointManager.Slope(transform.GetChild(index % transform.childCount).position,
+                transform.GetChild((index + 1) % transform.childCount).position);
         }
     }
 }
