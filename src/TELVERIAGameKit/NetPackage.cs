@@ -19,18 +19,13 @@ namespace TELVERIAGameKit.Entites
         public byte[] ByteData;
         public string Content;
 
-        private byte[] Payload()
-        {
-            if (ByteData != null)
-            {
-                return ByteData;
-            }
-            return Content == null ? new byte[0] : Encoding.UTF8.GetBytes(Content);
-        }
+        private byte[] payload = new byte[0];
 
+        // Settles the payload (ByteData as it is, else Content as UTF-8) and its length.
         public void populateNetPackage()
         {
-            Length = Payload().Length;
+            payload = ByteData ?? (Content == null ? new byte[0] : Encoding.UTF8.GetBytes(Content));
+            Length = payload.Length;
         }
 
         public byte[] netPackageBytes()
@@ -46,7 +41,7 @@ namespace TELVERIAGameKit.Entites
             offset = writeInt32(MessageId, buf, offset);
             BinaryPrimitives.WriteInt16BigEndian(buf.AsSpan(offset), (short)MessageType);
             offset = writeInt32(UserId, buf, offset + 2);
-            Array.Copy(Payload(), 0, buf, offset, Length);
+            Array.Copy(payload, 0, buf, offset, Length);
             return buf;
         }
 
