@@ -139,10 +139,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (GameObject go in objects.ToArray())
-            {
-                if (go.transform.m_parent is null) Destroy(go);
-            }
+            DestroyScene();
             objects.Clear();
             coroutines.Clear();
             invokes.Clear();
@@ -353,6 +350,14 @@ namespace UnityEngine
                 return list;
             }
             return value;
+        }
+
+        private static void DestroyScene()
+        {
+            foreach (GameObject go in objects.ToArray())
+            {
+                if (go.transform.m_parent is null) Destroy(go);
+            }
         }
 
         internal static void Destroy(Object obj)
@@ -574,10 +579,7 @@ namespace UnityEngine
             {
                 (int index, AsyncOperation op) = loads[0];
                 loads.RemoveAt(0);
-                foreach (GameObject go in objects.ToArray())
-                {
-                    if (go.transform.m_parent is null) Destroy(go);
-                }
+                DestroyScene();
                 ActiveSceneIndex = index;
                 try
                 {
