@@ -15,10 +15,13 @@ public class InfoDialog : MonoBehaviour
     public Text messageText;
     public Button okBtn;
 
+    void Awake()
+    {
+        okBtn.onClick.AddListener(OnOk);
+    }
+
     public void showDialog(string title, string message)
     {
-        okBtn.onClick.RemoveListener(OnOk);
-        okBtn.onClick.AddListener(OnOk);
         gameObject.SetActive(true);
         titleText.text = title;
         messageText.text = message;
