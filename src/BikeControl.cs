@@ -38,6 +38,10 @@ public class BikeControl : MonoBehaviour
 
     void Update()
     {
+        if (!activeControl)
+        {
+            section = WayPointManager.SectionIndex(points, transform.position);
+        }
         speed = activeControl && !Stopped && gameStarted ? deviceSpeed : 0;
         Vector3 position = transform.position;
         float step = speed / 3.6f * Time.deltaTime;

@@ -1202,10 +1202,13 @@ public class MatchScene : MonoBehaviour
 
     private void GameOver()
     {
-        bikeScript.speed = 0;
-        bikeScript.steer = 0;
-        bikeScript.stoped = true;
-        bikeScript.gameStarted = false;
+        if (bikeScript != null)
+        {
+            bikeScript.speed = 0;
+            bikeScript.steer = 0;
+            bikeScript.stoped = true;
+            bikeScript.gameStarted = false;
+        }
         rankUserListPanel.gameObject.SetActive(false);
         gameInfoPanel.gameObject.SetActive(false);
 
@@ -1431,7 +1434,7 @@ public class MatchScene : MonoBehaviour
                 Transform bikerObj = roleType == 1 ? currentBiker : selectedObTransform;
                 if (bikerObj == null) return;
 
-                dashboard.RefreshData(Mathf.RoundToInt(bikeScript.slope * 100), RaceTime, bikerObj.position.y);
+                dashboard.RefreshData(Mathf.RoundToInt(bikerObj.GetComponent<BikeControl>().slope * 100), RaceTime, bikerObj.position.y);
             }
         }
     }

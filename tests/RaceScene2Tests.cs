@@ -73,7 +73,7 @@ public class RaceScene2Tests
     [Fact]
     public void J12_ObserverEntryFromTheRoleSelectorThenATapOnARankRowFollowsThatRider()
     {
-        using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1002:Bob:1:31", "1001:Alice:0:31");
+        using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 5 }, "1002:Bob:1:31", "1001:Alice:0:31");
         using Rival alice = new Rival(1001);
         MatchScene ms = Scenes.BuildRace();
         stage.Until(() => GameObject.Find("RankUserItem_1001") != null);
@@ -88,6 +88,17 @@ public class RaceScene2Tests
         Assert.StartsWith("Alice", ms.mainCameraScript.target.Find("PlayerName").GetComponent<TextMesh>().text);
         alice.Ride(40, new Vector3(40, 2, 0));
         stage.Until(() => Vector3.Distance(ms.mainCamera.position, new Vector3(40, 2, 0)) < 8);
+
+        // Alice's restart: Bob enters again as an observer, with no bike of his own, and follows her race to its end.
+        alice.Send(621, new byte[4]);
+        alice.Send(605, null, "{\"MatchId\":1,\"playType\":1,\"devices\":[31]}");
+        stage.Until(() => stage.Server.Received.Count(m => m == (1002, 605)) == 3 && GameObject.Find("RankUserItem_1001") != null);
+        Quick(ms);
+        Engine.Click("RankUserItem_1001");
+        alice.Send(601, new byte[4]);
+        stage.Shows("RaceTimeText: 00:00:01");
+        alice.Ride(40, new Vector3(40, 2, 0));
+        stage.Shows("ResultTitleText: 比赛结束");
     }
 
     // A race-scene rider's data with only its lap timer (offset 76) set.
