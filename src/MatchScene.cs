@@ -3518,6 +3518,7 @@ public class MatchScene : MonoBehaviour
             script2.titleText.text = "比赛数据";
 
 
+            script2.exitBtn.onClick.RemoveAllListeners();
             script2.exitBtn.onClick.AddListener(delegate
             {
                 CloseAppAction();

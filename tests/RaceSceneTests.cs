@@ -240,6 +240,14 @@ public class RaceSceneTests
         Assert.InRange(zero.Elapsed.TotalSeconds, 3, 6);
         stage.Link.SetReadings(1001, 20, 80, 120, 150);
         stage.Until(() => GameObject.Find("GameResultDialog(Clone)") == null);
+
+        // Shown again: its exit sends one exit, not one for each showing.
+        stage.Link.SetReadings(1001, 0, 0, 0, 0);
+        stage.Until(() => GameObject.Find("GameResultDialog(Clone)") != null);
+        Engine.Click("ResultExitBtn");
+        stage.Until(() => Engine.QuitRequested);
+        System.Threading.Thread.Sleep(500);
+        Assert.Equal(1, Count(stage, 607));
     }
 
     // What the race server got in a 603: the 107-byte frame as sent, and the server's reading of it (its echo).

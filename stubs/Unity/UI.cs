@@ -15,6 +15,11 @@ namespace UnityEngine.Events
             calls.Add(call);
         }
 
+        public void RemoveAllListeners()
+        {
+            calls.Clear();
+        }
+
         public void Invoke()
         {
             foreach (UnityAction call in calls.ToArray()) call();
