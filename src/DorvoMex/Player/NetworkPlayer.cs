@@ -768,6 +768,8 @@ namespace DorvoMex.Player
 
         protected void CloseNetwork()
         {
+            RepeatTLS(false);
+            RepeatSendData(false);
             agent.NetworkManager.Close();
             // NetworkState is raised without a count here, unlike the handler for incoming state
             // packets.
