@@ -485,8 +485,6 @@ public class MatchScene : MonoBehaviour
                         {
                             RankUser new_user = rankUser.Clone() as RankUser;
 
-                            GameDataManager.getInstance().PlayerList.Add(new_user);
-
                             GamePlayer newPlayer = new GamePlayer();
                             newPlayer.user = new_user;
                             newPlayer.speed = 0f;
@@ -563,8 +561,6 @@ public class MatchScene : MonoBehaviour
                 if (response.data.userId != GameDataManager.getInstance().CurrentPlayer.userId)
                 {
                     RankUser new_user = response.data.Clone() as RankUser;
-
-                    GameDataManager.getInstance().PlayerList.Add(new_user);
 
                     GamePlayer newPlayer = new GamePlayer();
                     newPlayer.user = new_user;
