@@ -918,6 +918,7 @@ public class MatchScene : MonoBehaviour
         DestroyObject(DistanceTransformContainer);
 
         NetworkManager.getInstance().Close();
+        NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
         infoDialogObj.InfoDialogClickEvent -= OnInfoDialogClicked;
         RepeatRefreshMatchRank(false);
         RepeatRefreshTopRank(false);
