@@ -1452,13 +1452,13 @@ public class MatchScene : MonoBehaviour
 
                 int ms = span.Seconds;
 
-                if (ms < 0)
+                if (span < TimeSpan.Zero)
                 {
                     matchTimeText.text = "等待开始比赛中...";
                 }
                 else
                 {
-                    matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", span.Hours,
+                    matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", (int) span.TotalHours,
                         minutes, ms);
                 }
             }
