@@ -1659,6 +1659,12 @@ public class MatchScene : MonoBehaviour
                 catch (Exception e)
                 {
                     Debug.Log(e.StackTrace);
+
+                    if (args.ClientPacket != null && args.ClientPacket.type == 1)
+                    {
+                        NetworkErrHandler(-20);
+                        handlerQueue.Enqueue(ShowInfoDialog);
+                    }
                 }
 
                 break;
