@@ -91,7 +91,7 @@ public class RaceScene2Tests
 
         // Alice's restart: Bob enters again as an observer, with no bike of his own, and follows her race to its end.
         alice.Send(621, new byte[4]);
-        alice.Send(605, null, "{\"MatchId\":1,\"playType\":1,\"devices\":[31]}");
+        alice.Enter();
         stage.Until(() => stage.Server.Received.Count(m => m == (1002, 605)) == 3 && GameObject.Find("RankUserItem_1001") != null);
         Quick(ms);
         Engine.Click("RankUserItem_1001");

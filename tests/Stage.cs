@@ -78,8 +78,10 @@ public sealed class Rival : IDisposable
     public Rival(int userId)
     {
         this.userId = userId;
-        Send(605, null, "{\"MatchId\":1,\"playType\":1,\"devices\":[31]}");
+        Enter();
     }
+
+    public void Enter() => Send(605, null, "{\"MatchId\":1,\"playType\":1,\"devices\":[31]}");
 
     public void Send(int type, byte[] data, string content = null)
     {
