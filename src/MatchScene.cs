@@ -215,7 +215,7 @@ public class MatchScene : MonoBehaviour
     List<GamePlayer> visiblePlayers = new List<GamePlayer>();
 
     [HideInInspector]
-    public bool IsRaceStared { get; set; }
+    public bool IsRaceStarted { get; set; }
 
     [HideInInspector]
     public bool IsRaceFinished { get; set; }
@@ -233,7 +233,7 @@ public class MatchScene : MonoBehaviour
 
     public bool IsCircular = false;
 
-    Game3DData recievedGameData = new Game3DData();
+    Game3DData receivedGameData = new Game3DData();
 
     public int baseHeight = 0;
 
@@ -647,7 +647,7 @@ public class MatchScene : MonoBehaviour
                 dismissDisconnectDialog();
             }
         });
-        agent.NetwokrStateHandler += networkStateHandler;
+        agent.NetworkStateHandler += networkStateHandler;
 
         gameExitHandler = (packet =>
         {
@@ -875,7 +875,7 @@ public class MatchScene : MonoBehaviour
 
         timer = updateFreq;
 
-        IsRaceStared = false;
+        IsRaceStarted = false;
         IsRaceFinished = false;
 
         SpeedZeroTime = 0;
@@ -887,7 +887,7 @@ public class MatchScene : MonoBehaviour
 
         infoDialogObj.InfoDialogClickEvent += OnInfoDialogClicked;
 
-        NetworkManager.getInstance().ReceiviedEvent += OnNetworkManagerEvent;
+        NetworkManager.getInstance().ReceivedEvent += OnNetworkManagerEvent;
 
         rankUserController = scrollableContent.GetComponent<RankUserControl>();
 
@@ -918,7 +918,7 @@ public class MatchScene : MonoBehaviour
         DestroyObject(DistanceTransformContainer);
 
         NetworkManager.getInstance().Close();
-        NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
+        NetworkManager.getInstance().ReceivedEvent -= OnNetworkManagerEvent;
         infoDialogObj.InfoDialogClickEvent -= OnInfoDialogClicked;
         RepeatRefreshMatchRank(false);
         RepeatRefreshTopRank(false);
@@ -975,12 +975,12 @@ public class MatchScene : MonoBehaviour
             StartCountDown();
         }
 
-        if (IsRaceStared && !IsRaceFinished)
+        if (IsRaceStarted && !IsRaceFinished)
         {
             RaceTime += Time.deltaTime;
         }
 
-        if (IsRaceStared && IsRaceFinished && !gameFinishedShow)
+        if (IsRaceStarted && IsRaceFinished && !gameFinishedShow)
         {
             gameFinishedShow = true;
             GameOver();
@@ -1166,7 +1166,7 @@ public class MatchScene : MonoBehaviour
 
     public void updateUserBeacon()
     {
-        if (IsRaceStared && !IsRaceFinished)
+        if (IsRaceStarted && !IsRaceFinished)
         {
             Transform bikerObj = roleType == 1 ? currentBiker : selectedObTransform;
             if (bikerObj == null) return;
@@ -1425,7 +1425,7 @@ public class MatchScene : MonoBehaviour
         {
             ctime = 1f;
 
-            if (IsRaceStared)
+            if (IsRaceStarted)
             {
                 CheckPlayerSpeedZero();
                 Transform bikerObj = roleType == 1 ? currentBiker : selectedObTransform;
@@ -1499,7 +1499,7 @@ public class MatchScene : MonoBehaviour
             if (waitingCounter <= 0)
             {
                 waitingCounter = 0;
-                IsRaceStared = true;
+                IsRaceStarted = true;
             }
 
             if (roleType == 1)
@@ -1750,7 +1750,7 @@ public class MatchScene : MonoBehaviour
                                 NetPackage
                                     .readFloat(args.ServerPacket.ByteData, offset + 8));
 
-                            recievedGameData.position = m_position;
+                            receivedGameData.position = m_position;
 
                             offset = offset + 3 * sizeof(float);
 
@@ -1761,7 +1761,7 @@ public class MatchScene : MonoBehaviour
                                 NetPackage
                                     .readFloat(args.ServerPacket.ByteData, offset + 8));
 
-                            recievedGameData.forward = m_forward;
+                            receivedGameData.forward = m_forward;
 
                             offset = offset + 3 * sizeof(float);
 
@@ -1775,15 +1775,15 @@ public class MatchScene : MonoBehaviour
 
                             offset = offset + sizeof(int);
 
-                            recievedGameData.userId = m_userId;
-                            recievedGameData.speed = m_speed;
-                            recievedGameData.cadence = m_cadence;
-                            recievedGameData.steer = m_steer;
-                            recievedGameData.distance = m_distance;
-                            recievedGameData.wayPointIndex = m_wayPointIndex;
-                            recievedGameData.wayManagerIndex = m_wayPointManagerIndex;
+                            receivedGameData.userId = m_userId;
+                            receivedGameData.speed = m_speed;
+                            receivedGameData.cadence = m_cadence;
+                            receivedGameData.steer = m_steer;
+                            receivedGameData.distance = m_distance;
+                            receivedGameData.wayPointIndex = m_wayPointIndex;
+                            receivedGameData.wayManagerIndex = m_wayPointManagerIndex;
 
-                            handlePlayerGameData(recievedGameData);
+                            handlePlayerGameData(receivedGameData);
 
                             if (roleType == 1)
                             {
@@ -1792,12 +1792,12 @@ public class MatchScene : MonoBehaviour
                             {
                                 foreach (RankUser user in GameDataManager.getInstance().PlayerList)
                                 {
-                                    if (user.userId == recievedGameData.userId)
+                                    if (user.userId == receivedGameData.userId)
                                     {
-                                        user.p = recievedGameData.position;
-                                        user.rotation = recievedGameData.rotation;
-                                        user.forward = recievedGameData.forward;
-                                        user.currentWaypointIndex = recievedGameData.wayPointIndex;
+                                        user.p = receivedGameData.position;
+                                        user.rotation = receivedGameData.rotation;
+                                        user.forward = receivedGameData.forward;
+                                        user.currentWaypointIndex = receivedGameData.wayPointIndex;
                                         break;
                                     }
                                 }
@@ -2398,7 +2398,7 @@ public class MatchScene : MonoBehaviour
 
     public void SendUserData()
     {
-        if (!IsRaceStared || bikeScript == null)
+        if (!IsRaceStarted || bikeScript == null)
         {
             return;
         }
@@ -3362,7 +3362,7 @@ public class MatchScene : MonoBehaviour
 
         RaceTime = 0;
         racerDistance = 0;
-        IsRaceStared = false;
+        IsRaceStarted = false;
         IsRaceFinished = false;
         gameStarted = false;
         showCountDownTime = false;
@@ -3699,7 +3699,7 @@ public class MatchScene : MonoBehaviour
 
     private void Update2Seconds()
     {
-        if (IsRaceStared && !IsRaceFinished)
+        if (IsRaceStarted && !IsRaceFinished)
         {
             if (twoSeconds < 0)
             {

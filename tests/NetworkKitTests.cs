@@ -95,7 +95,7 @@ public class NetworkKitTests
         List<int> states = new List<int>();
         agent.GameSyncTimeHandler += packet => syncs.Add(packet);
         agent.GameDataHandler += d => datas.Add(d);
-        agent.NetwokrStateHandler += packet => states.Add(NetPackage.readInt32(packet.ByteData, 0));
+        agent.NetworkStateHandler += packet => states.Add(NetPackage.readInt32(packet.ByteData, 0));
 
         agent.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
         using TcpClient server = listener.AcceptTcpClient();
@@ -138,7 +138,7 @@ public class NetworkKitTests
                 }
             }
         };
-        NetworkManager.getInstance().ReceiviedEvent += onEvent;
+        NetworkManager.getInstance().ReceivedEvent += onEvent;
         try
         {
             NetworkManager.getInstance().ServerConnect("127.0.0.1", port);
@@ -146,7 +146,7 @@ public class NetworkKitTests
         }
         finally
         {
-            NetworkManager.getInstance().ReceiviedEvent -= onEvent;
+            NetworkManager.getInstance().ReceivedEvent -= onEvent;
         }
     }
 }

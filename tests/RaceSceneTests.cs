@@ -139,7 +139,7 @@ public class RaceSceneTests
         Assert.Contains((1001, 601), stage.Server.Received);
         stage.Link.SetReadings(1001, 20, 80, 120, 150);
         stage.Shows("StartTimer: 抢跑");
-        stage.Until(() => scene.IsRaceStared);
+        stage.Until(() => scene.IsRaceStarted);
         Vector3 start = scene.currentBiker.position;
         Engine.Run(() => false, 1.5);
         Assert.Equal("抢跑", Text("StartTimer"));
@@ -227,7 +227,7 @@ public class RaceSceneTests
         stage.Until(() => GameObject.Find("StartGameBtn") != null);
         typeof(MatchScene).GetField("waitingCounter", Private).SetValue(scene, 1);
         Engine.Click("StartGameBtn");
-        stage.Until(() => scene.IsRaceStared);
+        stage.Until(() => scene.IsRaceStarted);
         Stopwatch zero = Stopwatch.StartNew();
         stage.Until(() => GameObject.Find("GameResultDialog(Clone)") != null);
         Assert.InRange(zero.Elapsed.TotalSeconds, 3, 6);
@@ -262,7 +262,7 @@ public class RaceSceneTests
         Game3DData echo = null;
         scene.handlePlayerGameData += d => echo = d.userId == 1001 && d.heart == 130 && d.raceTime > 0 ? d : echo;
         scene.racerDistance = 123.5f;
-        scene.IsRaceStared = true;
+        scene.IsRaceStarted = true;
         stage.Until(() => echo != null);
 
         byte[] f = Get<byte[]>(scene, "dataPackage");

@@ -224,7 +224,7 @@ public class RiderSceneTests
             rider.transform.position = mark;
             Engine.Frame();
         }
-        Assert.Equal(0.05f, me.Slop, 3);
+        Assert.Equal(0.05f, me.Slope, 3);
         Assert.Equal(2, stage.Screen.Split("SlopeText: 5%").Length - 1);
     }
 

@@ -32,7 +32,7 @@ public sealed class Stage : IDisposable
         data.Speed = data.Cadence = data.Heart = data.Power = 0;
         MatchJudge.getInstance().MainPlayer = null;
         NetworkManager.getInstance().Close();
-        typeof(NetworkManager).GetField("ReceiviedEvent", BindingFlags.Instance | BindingFlags.NonPublic)
+        typeof(NetworkManager).GetField("ReceivedEvent", BindingFlags.Instance | BindingFlags.NonPublic)
             .SetValue(NetworkManager.getInstance(), null);
         Console.SetOut(screenOut = TextWriter.Synchronized(screen));
         Server = server;

@@ -38,7 +38,7 @@ namespace TELVERIAGameKit
         public event GameStartHandlerDelegate GameStartHandler;
         public event GameStopHandlerDelegate GameStopHandler;
         public event GameRestartHandlerDelegate GameRestartHandler;
-        public event NetworkStateHandlerDelegate NetwokrStateHandler;
+        public event NetworkStateHandlerDelegate NetworkStateHandler;
         public event GameExitHandlerDelegate GameExitHandler;
         public event GameGMExitHandlerDelegate GameGMExitHandler;
         public event PlayerRankListHandlerDelegate PlayerRankListHandler;
@@ -51,7 +51,7 @@ namespace TELVERIAGameKit
 
         public NetworkAgent()
         {
-            NetworkManager.ReceiviedEvent += (sender, args) =>
+            NetworkManager.ReceivedEvent += (sender, args) =>
             {
                 if (args.DataFrom == DataFrom.SERVER)
                 {
@@ -80,7 +80,7 @@ namespace TELVERIAGameKit
                     NetPackage state = new NetPackage();
                     state.ByteData = new byte[4];
                     NetPackage.writeInt32((int)args.NetworkState, state.ByteData, 0);
-                    NetwokrStateHandler?.Invoke(state);
+                    NetworkStateHandler?.Invoke(state);
                 }
                 else
                 {

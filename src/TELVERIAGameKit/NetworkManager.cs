@@ -38,7 +38,7 @@ namespace TELVERIAGameKit
         private TcpClient server;
         private TcpClient client;
 
-        public event EventHandler<NetworkManagerEventArgs> ReceiviedEvent;
+        public event EventHandler<NetworkManagerEventArgs> ReceivedEvent;
 
         public static NetworkManager getInstance()
         {
@@ -200,7 +200,7 @@ namespace TELVERIAGameKit
 
         private void Raise(NetworkManagerEventArgs args)
         {
-            EventHandler<NetworkManagerEventArgs> handler = ReceiviedEvent;
+            EventHandler<NetworkManagerEventArgs> handler = ReceivedEvent;
             if (handler != null)
             {
                 // As in Unity, a handler's exception on a reading thread is logged, not fatal.

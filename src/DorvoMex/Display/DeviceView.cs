@@ -10,9 +10,9 @@ namespace DorvoMex.Display
         public Text slopeText;
         public GamePlayer Player;
 
-        public void ChangeSlop()
+        public void ChangeSlope()
         {
-            slopeText.text = string.Format("{0}%", Mathf.RoundToInt(Player.Slop * 100));
+            slopeText.text = string.Format("{0}%", Mathf.RoundToInt(Player.Slope * 100));
         }
     }
 }

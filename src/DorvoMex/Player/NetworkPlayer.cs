@@ -244,7 +244,7 @@ namespace DorvoMex.Player
                 int count = NetPackage.readInt32(packet.ByteData, 0);
                 OnRaiseEvent(new NetworkPlayerEventArgs(NetworkAgentAction.NetworkState, count));
             });
-            agent.NetwokrStateHandler += networkStateHandler;
+            agent.NetworkStateHandler += networkStateHandler;
 
             gameExitHandler = new GameExitHandlerDelegate(delegate(NetPackage packet)
             {
@@ -394,7 +394,7 @@ namespace DorvoMex.Player
             UpdatePosition();
 
             // 高程显示, 查看高程
-            this.Player.Altitdue = this.transform.position.y;
+            this.Player.Altitude = this.transform.position.y;
         }
 
         void OnDestroy()
@@ -424,7 +424,7 @@ namespace DorvoMex.Player
             agent.GameStartHandler -= gameStartHandler;
             agent.GameStopHandler -= gameStopHandler;
             agent.GameRestartHandler -= gameRestartHandler;
-            agent.NetwokrStateHandler -= networkStateHandler;
+            agent.NetworkStateHandler -= networkStateHandler;
             agent.GameExitHandler -= gameExitHandler;
             agent.GameGMExitHandler -= gameGMExitHandler;
             agent.PlayerRankListHandler -= playerRankListHandler;
@@ -877,13 +877,13 @@ namespace DorvoMex.Player
 
         private void ChangeSlope()
         {
-            this.Player.Altitdue = this.transform.position.y;        //切换坡度时，更改高程
+            this.Player.Altitude = this.transform.position.y;        //切换坡度时，更改高程
             // The slope is read at the current index before the increment. So the first altitude
             // point applies slope 0, the next slope 1, and so on, lap after lap (the manager wraps
             // the index).
-            this.Player.Slop = altitudePointManager.Slope(this.Player.AltitdueIndex);
-            this.Player.AltitdueIndex++;
-            deviceView.ChangeSlop();
+            this.Player.Slope = altitudePointManager.Slope(this.Player.AltitudeIndex);
+            this.Player.AltitudeIndex++;
+            deviceView.ChangeSlope();
         }
 
         private void InitPlayerName()

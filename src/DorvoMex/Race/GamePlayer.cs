@@ -42,9 +42,9 @@ namespace DorvoMex.Race
         public int currentWaypointIndex;
         public Game3DData updatedData = new Game3DData();
 
-        public float Altitdue;
-        public int AltitdueIndex;
-        public float Slop;
+        public float Altitude;
+        public int AltitudeIndex;
+        public float Slope;
 
         public ArrayList speedRecords = new ArrayList();
         public ArrayList cadRecords = new ArrayList();

@@ -29,13 +29,13 @@ namespace DorvoMex.Race
 
         void Start()
         {
-            NetworkManager.getInstance().ReceiviedEvent += OnNetworkManagerEvent;
+            NetworkManager.getInstance().ReceivedEvent += OnNetworkManagerEvent;
             NetworkManager.getInstance().ClientConnect(clientIP, clientPort);
         }
 
         void OnDestroy()
         {
-            NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
+            NetworkManager.getInstance().ReceivedEvent -= OnNetworkManagerEvent;
         }
 
         // Called on the link's thread: keep what came, Update uses it.
