@@ -17,12 +17,6 @@ public class BikeControl : MonoBehaviour
     private List<Transform> points;
     private int section;
 
-    public bool stoped
-    {
-        get { return Stopped; }
-        set { Stopped = value; }
-    }
-
     void Start()
     {
         points = GameObject.Find("_WayPointManager").GetComponent<WayPointManager>().GetWaypoints();

@@ -583,8 +583,8 @@ public class MatchScene : MonoBehaviour
 
         gameFinishedHandler = (packet =>
         {
-            ResponseData<ResponseData2> response =
-                JsonUtility.FromJson<ResponseData<ResponseData2>>(packet.Content);
+            ResponseData<GameFinishedInfo> response =
+                JsonUtility.FromJson<ResponseData<GameFinishedInfo>>(packet.Content);
 
             topRank.Clear();
 
@@ -1203,7 +1203,7 @@ public class MatchScene : MonoBehaviour
         {
             bikeScript.speed = 0;
             bikeScript.steer = 0;
-            bikeScript.stoped = true;
+            bikeScript.Stopped = true;
             bikeScript.gameStarted = false;
         }
         rankUserListPanel.gameObject.SetActive(false);

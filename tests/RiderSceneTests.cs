@@ -260,7 +260,7 @@ public class RiderSceneTests
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
         Transform beacon = rider.Player.beacon;
-        List<Vector2> points = MatchJudge.Instance.ProgressPoints;
+        List<Vector2> points = MatchJudge.getInstance().ProgressPoints;
         rider.transform.position = new Vector3(60, 3, 0);
         stage.Until(() => beacon.position == new Vector3(points[1].x, points[1].y + 5, 0));
         rider.Player.IsTop = true;

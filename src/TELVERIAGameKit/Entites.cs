@@ -19,11 +19,6 @@ namespace TELVERIAGameKit.Entites
     }
 
     [Serializable]
-    public class ResponseData2 : GameFinishedInfo
-    {
-    }
-
-    [Serializable]
     public class SyncTime
     {
         public int t1;

@@ -99,7 +99,7 @@ namespace DorvoMex.Player
 
             bikeScript = GetComponent<BikeControl>();
             bikeScript.activeControl = true;
-            bikeScript.stoped = false;
+            bikeScript.Stopped = false;
             route = GetComponent<RouteManager>();
 
             agent = new NetworkAgent();
@@ -206,7 +206,7 @@ namespace DorvoMex.Player
             {
                 // The previous ranking is dropped and replaced in server order. A null ranking
                 // list throws here.
-                ResponseData<ResponseData2> rankList = JsonUtility.FromJson<ResponseData<ResponseData2>>(packet.Content);
+                ResponseData<GameFinishedInfo> rankList = JsonUtility.FromJson<ResponseData<GameFinishedInfo>>(packet.Content);
                 this.Player.RankList.Clear();
                 for (int i = 0; i < rankList.data.ranking.Count; i++)
                 {
@@ -941,7 +941,7 @@ namespace DorvoMex.Player
             float markSpace = this.Player.IsTop ? 15 : 5;
             if (this.Player.beacon != null)
             {
-                List<Vector2> points = MatchJudge.Instance.ProgressPoints;
+                List<Vector2> points = MatchJudge.getInstance().ProgressPoints;
                 // currentWaypointIndex must be a valid index into ProgressPoints, or this throws.
                 // The marker moves over 0.5 s, and z is fixed at 0.
                 this.Player.beacon.DOMove(new Vector3(points[this.Player.currentWaypointIndex].x, points[this.Player.currentWaypointIndex].y + markSpace, 0), 0.5f);

@@ -13,11 +13,6 @@ namespace DorvoMex.Race
         private static readonly MatchJudge instance = new MatchJudge();
         private readonly Stopwatch clock = new Stopwatch();
 
-        public static MatchJudge Instance
-        {
-            get { return instance; }
-        }
-
         public static MatchJudge getInstance()
         {
             return instance;
