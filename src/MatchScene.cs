@@ -622,14 +622,14 @@ public class MatchScene : MonoBehaviour
 
         networkStateHandler = (packet =>
         {
-            int sCode =
-                NetPackage.readInt32(packet.ByteData, 0);
+            NetworkState sCode =
+                (NetworkState) NetPackage.readInt32(packet.ByteData, 0);
 
-            if (4 == sCode)
+            if (NetworkState.LOSTCONNECTED == sCode)
             {
                 showDisconnectDialog();
             }
-            else if (3 == sCode)
+            else if (NetworkState.ERROR == sCode)
             {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
@@ -637,7 +637,7 @@ public class MatchScene : MonoBehaviour
                     bikeScript.ChangeBikeData (0f, 0f, 0f);
                 }
             }
-            else if (6 == sCode)
+            else if (NetworkState.TIMEOUT == sCode)
             {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
@@ -1225,7 +1225,7 @@ public class MatchScene : MonoBehaviour
             stopPackage.Header = 0xBD;
             stopPackage.SessionId = SessionId;
             stopPackage.MessageId = DateTime.Now.Millisecond;
-            stopPackage.MessageType = 602;
+            stopPackage.MessageType = (int) MessageType.CMD_3D_GAME_FINISHED;
             stopPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
             byte[] sd = new byte[8];
             int offset = NetPackage.writeInt32(
@@ -1298,7 +1298,7 @@ public class MatchScene : MonoBehaviour
         rankListPackage.Header = 0xBD;
         rankListPackage.SessionId = SessionId;
         rankListPackage.MessageId = DateTime.Now.Millisecond;
-        rankListPackage.MessageType = 608;
+        rankListPackage.MessageType = (int) MessageType.CMD_3D_GAME_RANK_LIST;
         rankListPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] sd = new byte[4];
         NetPackage.writeInt32(
@@ -1351,7 +1351,7 @@ public class MatchScene : MonoBehaviour
         rankPackage.Header = 0xBD;
         rankPackage.SessionId = SessionId;
         rankPackage.MessageId = DateTime.Now.Millisecond;
-        rankPackage.MessageType = 623;
+        rankPackage.MessageType = (int) MessageType.CMD_3D_GAME_RANK;
         rankPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] sd = new byte[8];
         int offset = NetPackage.writeInt32(
@@ -1371,7 +1371,7 @@ public class MatchScene : MonoBehaviour
         rankPackage.Header = 0xBD;
         rankPackage.SessionId = SessionId;
         rankPackage.MessageId = DateTime.Now.Millisecond;
-        rankPackage.MessageType = 623;
+        rankPackage.MessageType = (int) MessageType.CMD_3D_GAME_RANK;
         rankPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] sd = new byte[8];
         int offset = NetPackage.writeInt32(
@@ -2321,7 +2321,7 @@ public class MatchScene : MonoBehaviour
         readyPackage.Header = 0xBD;
         readyPackage.SessionId = SessionId;
         readyPackage.MessageId = DateTime.Now.Millisecond;
-        readyPackage.MessageType = 609;
+        readyPackage.MessageType = (int) MessageType.CMD_3D_GAME_READY;
         readyPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
         Game3DDataReq req = new Game3DDataReq();
@@ -2345,7 +2345,7 @@ public class MatchScene : MonoBehaviour
         syncPackage.Header = 0xBD;
         syncPackage.SessionId = SessionId;
         syncPackage.MessageId = DateTime.Now.Millisecond;
-        syncPackage.MessageType = 620;
+        syncPackage.MessageType = (int) MessageType.CMD_3D_GAME_SYNC_TIME;
         syncPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] bb = new byte[8];
 
@@ -2372,7 +2372,7 @@ public class MatchScene : MonoBehaviour
         entryPackage.Header = 0xBD;
         entryPackage.SessionId = SessionId;
         entryPackage.MessageId = DateTime.Now.Millisecond;
-        entryPackage.MessageType = 605;
+        entryPackage.MessageType = (int) MessageType.CMD_3D_GAME_ENTRY;
         entryPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
         Game3DDataReq req = new Game3DDataReq();
@@ -3049,7 +3049,7 @@ public class MatchScene : MonoBehaviour
         exitPackage.Header = 0xBD;
         exitPackage.SessionId = SessionId;
         exitPackage.MessageId = DateTime.Now.Millisecond;
-        exitPackage.MessageType = 607;
+        exitPackage.MessageType = (int) MessageType.CMD_3D_GAME_EXIT;
         exitPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] sd = new byte[4];
         NetPackage.writeInt32(
@@ -3784,7 +3784,7 @@ public class MatchScene : MonoBehaviour
             GetCommonPlayerRecordsState.Header = 0xBD;
             GetCommonPlayerRecordsState.SessionId = SessionId;
             GetCommonPlayerRecordsState.MessageId = DateTime.Now.Millisecond;
-            GetCommonPlayerRecordsState.MessageType = 624;
+            GetCommonPlayerRecordsState.MessageType = (int) MessageType.CMD_3D_GAME_RECORDS;
             GetCommonPlayerRecordsState.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
             byte[] sd = new byte[4];
             int offset =

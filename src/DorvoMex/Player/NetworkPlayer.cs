@@ -510,7 +510,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 620;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_SYNC_TIME;
             netPackage.UserId = this.Player.user.userId;
             byte[] timeBytes = new byte[8];
             long localTime = GetUnixTimestamp();
@@ -536,7 +536,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 605;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_ENTRY;
             netPackage.UserId = this.Player.user.userId;
             netPackage.Content = JsonUtility.ToJson(new Game3DDataReq 
             {
@@ -651,7 +651,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 624;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RECORDS;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[4];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
@@ -666,7 +666,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 623;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RANK;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[8];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
@@ -684,7 +684,7 @@ namespace DorvoMex.Player
             netPackage.MessageId = DateTime.Now.Millisecond;
             // This builds exactly the same message as MatchRealtimeRank: the same type and the
             // same payload.
-            netPackage.MessageType = 623;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RANK;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[8];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
@@ -700,7 +700,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 608;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RANK_LIST;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[4];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
@@ -715,7 +715,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 610;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_LOOP_FINISHED;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[8];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
@@ -731,7 +731,7 @@ namespace DorvoMex.Player
             netPackage.Header = 189;
             netPackage.SessionId = this.SessionId;
             netPackage.MessageId = DateTime.Now.Millisecond;
-            netPackage.MessageType = 602;
+            netPackage.MessageType = (int)MessageType.CMD_3D_GAME_FINISHED;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[8];
             int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
