@@ -415,8 +415,7 @@ public class MatchScene : MonoBehaviour
 
         gameEntryHandler = (packet =>
         {
-            ResponseData<EntryGameData> response = null;
-            response =
+            ResponseData<EntryGameData> response =
                 JsonUtility.FromJson<ResponseData<EntryGameData>>(packet.Content);
 
             if (response != null)
@@ -543,9 +542,7 @@ public class MatchScene : MonoBehaviour
 
         gameGMEntryHandler = (packet =>
         {
-            ResponseData<RankUser> response = null;
-
-            response =
+            ResponseData<RankUser> response =
                 JsonUtility.FromJson<ResponseData<RankUser>>(
                     packet.Content);
 
@@ -742,9 +739,6 @@ public class MatchScene : MonoBehaviour
         playerOfflineHandler = (packet =>
         {
             ResponseData<Game3DData> response =
-                null;
-
-            response =
                 JsonUtility.FromJson<ResponseData<Game3DData>>(
                     packet.Content);
 
@@ -773,9 +767,7 @@ public class MatchScene : MonoBehaviour
 
         spawnPlayerHandler = (packet =>
         {
-            ResponseData<RankUser> response = null;
-
-            response =
+            ResponseData<RankUser> response =
                 JsonUtility.FromJson<ResponseData<RankUser>>(
                     packet.Content);
             if (response != null)
@@ -1219,9 +1211,7 @@ public class MatchScene : MonoBehaviour
                 StartCoroutine(ReportGameResult(false));
             }
 
-            NetPackage stopPackage;
-
-            stopPackage = new NetPackage();
+            NetPackage stopPackage = new NetPackage();
             stopPackage.Header = 0xBD;
             stopPackage.SessionId = SessionId;
             stopPackage.MessageId = DateTime.Now.Millisecond;
@@ -1292,9 +1282,7 @@ public class MatchScene : MonoBehaviour
 
     public void loadRankList()
     {
-        NetPackage rankListPackage;
-
-        rankListPackage = new NetPackage();
+        NetPackage rankListPackage = new NetPackage();
         rankListPackage.Header = 0xBD;
         rankListPackage.SessionId = SessionId;
         rankListPackage.MessageId = DateTime.Now.Millisecond;
@@ -1345,9 +1333,7 @@ public class MatchScene : MonoBehaviour
             return;
         }
 
-        NetPackage rankPackage;
-
-        rankPackage = new NetPackage();
+        NetPackage rankPackage = new NetPackage();
         rankPackage.Header = 0xBD;
         rankPackage.SessionId = SessionId;
         rankPackage.MessageId = DateTime.Now.Millisecond;
@@ -1365,9 +1351,7 @@ public class MatchScene : MonoBehaviour
 
     public void MatchPlayerFinalRank()
     {
-        NetPackage rankPackage;
-
-        rankPackage = new NetPackage();
+        NetPackage rankPackage = new NetPackage();
         rankPackage.Header = 0xBD;
         rankPackage.SessionId = SessionId;
         rankPackage.MessageId = DateTime.Now.Millisecond;
@@ -1816,17 +1800,17 @@ public class MatchScene : MonoBehaviour
                             handlerQueue.Enqueue(CloseNetworkAndQuit);
                             break;
                         case MessageType.CMD_GM_GAME_EXIT:
-                            ResponseData<RankUser> response =
+                            ResponseData<RankUser> exitResponse =
                                 JsonUtility.FromJson<ResponseData<RankUser>>(
                                     args.ServerPacket.Content);
-                            if (response.data.userId ==
+                            if (exitResponse.data.userId ==
                                 GameDataManager.getInstance().CurrentPlayer.userId)
                             {
                                 handlerQueue.Enqueue(CloseNetworkAndQuit);
                             }
                             else
                             {
-                                removePlayers.Add(response.data.userId + "");
+                                removePlayers.Add(exitResponse.data.userId + "");
 
                                 RankUser removeUser = null;
                                 for (int i = 0;
@@ -1834,7 +1818,7 @@ public class MatchScene : MonoBehaviour
                                     i++)
                                 {
                                     RankUser user = GameDataManager.getInstance().PlayerList[i];
-                                    if (user.userId == response.data.userId)
+                                    if (user.userId == exitResponse.data.userId)
                                     {
                                         removeUser = user;
                                         break;
@@ -1855,44 +1839,41 @@ public class MatchScene : MonoBehaviour
                                 GameDataManager.getInstance().PlayerList.Remove(removeUser);
 
                                 handlerQueue.Enqueue(RemovePlayers);
-                                Debug.Log("remove player: " + response.data.nickname);
+                                Debug.Log("remove player: " + exitResponse.data.nickname);
                             }
 
                             break;
                         case MessageType.CMD_GM_GAME_OFFLINE:
-                            ResponseData<Game3DData> response3 =
-                                null;
-
-                            response3 =
+                            ResponseData<Game3DData> offlineResponse =
                                 JsonUtility.FromJson<ResponseData<Game3DData>>(
                                     args.ServerPacket.Content);
 
-                            RankUser removeUser2 = null;
-                            removePlayers.Add(response3.data.userId + "");
+                            RankUser offlineUser = null;
+                            removePlayers.Add(offlineResponse.data.userId + "");
                             foreach (RankUser user in GameDataManager.getInstance().PlayerList)
                             {
-                                if (user.userId == response3.data.userId)
+                                if (user.userId == offlineResponse.data.userId)
                                 {
-                                    removeUser2 = user;
+                                    offlineUser = user;
                                     break;
                                 }
                             }
 
                             handlerQueue.Enqueue(RemovePlayers);
 
-                            GameDataManager.getInstance().PlayerList.Remove(removeUser2);
+                            GameDataManager.getInstance().PlayerList.Remove(offlineUser);
 
                             break;
                         case MessageType.CMD_3D_GAME_FINISHED:
-                            ResponseData<List<FinalRankUser>> response2 =
+                            ResponseData<List<FinalRankUser>> finishedResponse =
                                 JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(
                                     args.ServerPacket.Content);
 
                             topRank.Clear();
 
-                            for (int i = 0; i < response2.data.Count; i++)
+                            for (int i = 0; i < finishedResponse.data.Count; i++)
                             {
-                                FinalRankUser rankUser = response2.data[i];
+                                FinalRankUser rankUser = finishedResponse.data[i];
 
                                 topRank.Add(rankUser);
                             }
@@ -2018,31 +1999,29 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_GM_GAME_SPAWN:
-                            ResponseData<RankUser> response5 = null;
-
-                            response5 =
+                            ResponseData<RankUser> spawnResponse =
                                 JsonUtility.FromJson<ResponseData<RankUser>>(
                                     args.ServerPacket.Content);
-                            if (response5 != null)
+                            if (spawnResponse != null)
                             {
-                                if (response5.status != 1)
+                                if (spawnResponse.status != 1)
                                 {
                                     NetworkManager.getInstance().Close();
-                                    NetworkErrHandler(response5.status);
+                                    NetworkErrHandler(spawnResponse.status);
                                     handlerQueue.Enqueue(ShowInfoDialog);
                                     return;
                                 }
 
                                 if (GameDataManager.getInstance().MatchInfo.matchType != 2)
                                 {
-                                    if (response5.data.userId !=
+                                    if (spawnResponse.data.userId !=
                                         GameDataManager.getInstance().CurrentPlayer.userId)
                                     {
                                     }
                                 }
                                 else
                                 {
-                                    RankUser new_user = response5.data.Clone() as RankUser;
+                                    RankUser new_user = spawnResponse.data.Clone() as RankUser;
 
                                     GamePlayer newPlayer = new GamePlayer();
                                     newPlayer.user = new_user;
@@ -2068,25 +2047,23 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_GM_GAME_READY:
-                            ResponseData<RankUser> response1 = null;
-
-                            response1 =
+                            ResponseData<RankUser> readyResponse =
                                 JsonUtility.FromJson<ResponseData<RankUser>>(
                                     args.ServerPacket.Content);
-                            if (response1 != null)
+                            if (readyResponse != null)
                             {
-                                if (response1.status != 1)
+                                if (readyResponse.status != 1)
                                 {
                                     NetworkManager.getInstance().Close();
-                                    NetworkErrHandler(response1.status);
+                                    NetworkErrHandler(readyResponse.status);
                                     handlerQueue.Enqueue(ShowInfoDialog);
                                     return;
                                 }
 
-                                if (response1.data.userId !=
+                                if (readyResponse.data.userId !=
                                     GameDataManager.getInstance().CurrentPlayer.userId)
                                 {
-                                    RankUser new_user = response1.data.Clone() as RankUser;
+                                    RankUser new_user = readyResponse.data.Clone() as RankUser;
 
                                     GameDataManager.getInstance().PlayerList.Add(new_user);
 
@@ -2110,24 +2087,22 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_3D_GAME_READY:
-                            ResponseData<List<RankUser>> response4 = null;
-
-                            response4 =
+                            ResponseData<List<RankUser>> readyPlayersResponse =
                                 JsonUtility.FromJson<ResponseData<List<RankUser>>>(
                                     args.ServerPacket.Content);
-                            if (response4 != null)
+                            if (readyPlayersResponse != null)
                             {
-                                if (response4.status != 1)
+                                if (readyPlayersResponse.status != 1)
                                 {
                                     NetworkManager.getInstance().Close();
-                                    NetworkErrHandler(response4.status);
+                                    NetworkErrHandler(readyPlayersResponse.status);
                                     handlerQueue.Enqueue(ShowInfoDialog);
                                     return;
                                 }
 
                                 RankUser currentUser = GameDataManager.getInstance().CurrentPlayer;
 
-                                foreach (RankUser rankUser in response4.data)
+                                foreach (RankUser rankUser in readyPlayersResponse.data)
                                 {
                                     RankUser new_user = rankUser.Clone() as RankUser;
 
@@ -2139,19 +2114,17 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_GM_GAME_REFRESH_PLAYERS:
-                            ResponseData<RefreshData> response7 = null;
-
-                            response7 =
+                            ResponseData<RefreshData> refreshResponse =
                                 JsonUtility.FromJson<ResponseData<RefreshData>>(
                                     args.ServerPacket.Content);
 
-                            if (response7 != null)
+                            if (refreshResponse != null)
                             {
                                 RankUser currentUser = GameDataManager.getInstance().CurrentPlayer;
 
                                 lock (addedPlayerList)
                                 {
-                                    foreach (RankUser rankUser in response7.data.appened)
+                                    foreach (RankUser rankUser in refreshResponse.data.appened)
                                     {
                                         if (rankUser.userId !=
                                             currentUser.userId)
@@ -2176,7 +2149,7 @@ public class MatchScene : MonoBehaviour
                                     }
                                 }
 
-                                foreach (RankUser rankUser in response7.data.removed)
+                                foreach (RankUser rankUser in refreshResponse.data.removed)
                                 {
                                     if (rankUser.userId !=
                                         currentUser.userId)
@@ -2189,11 +2162,11 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_3D_GAME_SYNC_TIME:
-                            ResponseData<SyncTime> response6 =
+                            ResponseData<SyncTime> syncResponse =
                                 JsonUtility.FromJson<ResponseData<SyncTime>>(
                                     args.ServerPacket.Content);
                             syncTimes++;
-                            fixedSeconds = response6.data.t3 - (int) response6.data.t1;
+                            fixedSeconds = syncResponse.data.t3 - (int) syncResponse.data.t1;
 
                             if (syncTimes >= 3)
                             {
@@ -2249,31 +2222,31 @@ public class MatchScene : MonoBehaviour
 
                             break;
                         case MessageType.CMD_3D_GAME_LOOP_FINISHED:
-                            ResponseData<LoopRecordsResp> response8 =
+                            ResponseData<LoopRecordsResp> loopResponse =
                                 JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(
                                     args.ServerPacket.Content);
                             matchFinalRank.Clear();
 
-                            for (int i = 0; i < response8.data.records.Count; i++)
+                            for (int i = 0; i < loopResponse.data.records.Count; i++)
                             {
-                                FinalRankUser rankUser = response8.data.records[i];
+                                FinalRankUser rankUser = loopResponse.data.records[i];
 
                                 matchFinalRank.Add(rankUser);
                             }
 
-                            weekRank = response8.data.rank;
+                            weekRank = loopResponse.data.rank;
 
                             handlerQueue.Enqueue(ShowBikerLoopRecords);
                             break;
                         case MessageType.CMD_GM_GAME_FINISHED:
-                            ResponseData<GameFinishedInfo> response7a =
+                            ResponseData<GameFinishedInfo> gameFinishedResponse =
                                 JsonUtility.FromJson<ResponseData<GameFinishedInfo>>(
                                     args.ServerPacket.Content);
                             matchFinalRank.Clear();
 
-                            for (int i = 0; i < response7a.data.ranking.Count; i++)
+                            for (int i = 0; i < gameFinishedResponse.data.ranking.Count; i++)
                             {
-                                FinalRankUser rankUser = response7a.data.ranking[i];
+                                FinalRankUser rankUser = gameFinishedResponse.data.ranking[i];
 
                                 matchFinalRank.Add(rankUser);
                             }
@@ -2281,19 +2254,19 @@ public class MatchScene : MonoBehaviour
                             handlerQueue.Enqueue(showTopRank);
                             break;
                         case MessageType.CMD_3D_GAME_RECORDS:
-                            ResponseData<LoopRecordsResp> response9 =
+                            ResponseData<LoopRecordsResp> recordsResponse =
                                 JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(
                                     args.ServerPacket.Content);
                             matchFinalRank.Clear();
 
-                            for (int i = 0; i < response9.data.records.Count; i++)
+                            for (int i = 0; i < recordsResponse.data.records.Count; i++)
                             {
-                                FinalRankUser rankUser = response9.data.records[i];
+                                FinalRankUser rankUser = recordsResponse.data.records[i];
 
                                 matchFinalRank.Add(rankUser);
                             }
 
-                            weekRank = response9.data.rank;
+                            weekRank = recordsResponse.data.rank;
 
                             handlerQueue.Enqueue(ShowBikerLoopRecords);
                             break;
@@ -2315,9 +2288,7 @@ public class MatchScene : MonoBehaviour
 
     void GameReadyAction()
     {
-        NetPackage readyPackage;
-
-        readyPackage = new NetPackage();
+        NetPackage readyPackage = new NetPackage();
         readyPackage.Header = 0xBD;
         readyPackage.SessionId = SessionId;
         readyPackage.MessageId = DateTime.Now.Millisecond;
@@ -2339,9 +2310,7 @@ public class MatchScene : MonoBehaviour
 
     void SyncTimeCMD()
     {
-        NetPackage syncPackage;
-
-        syncPackage = new NetPackage();
+        NetPackage syncPackage = new NetPackage();
         syncPackage.Header = 0xBD;
         syncPackage.SessionId = SessionId;
         syncPackage.MessageId = DateTime.Now.Millisecond;
@@ -2366,9 +2335,7 @@ public class MatchScene : MonoBehaviour
 
     void EntryGameCMD()
     {
-        NetPackage entryPackage;
-
-        entryPackage = new NetPackage();
+        NetPackage entryPackage = new NetPackage();
         entryPackage.Header = 0xBD;
         entryPackage.SessionId = SessionId;
         entryPackage.MessageId = DateTime.Now.Millisecond;
@@ -2645,9 +2612,7 @@ public class MatchScene : MonoBehaviour
     {
         startGameBtn.gameObject.SetActive(false);
 
-        NetPackage stopPackage;
-
-        stopPackage = new NetPackage();
+        NetPackage stopPackage = new NetPackage();
         stopPackage.Header = 0xBD;
         stopPackage.SessionId = SessionId;
         stopPackage.MessageId = DateTime.Now.Millisecond;
@@ -2668,9 +2633,7 @@ public class MatchScene : MonoBehaviour
     {
         reStartGameBtn.gameObject.SetActive(false);
 
-        NetPackage restartPackage;
-
-        restartPackage = new NetPackage();
+        NetPackage restartPackage = new NetPackage();
         restartPackage.Header = 0xBD;
         restartPackage.SessionId = SessionId;
         restartPackage.MessageId = DateTime.Now.Millisecond;
@@ -3043,9 +3006,7 @@ public class MatchScene : MonoBehaviour
 
     protected void ExitMatch()
     {
-        NetPackage exitPackage;
-
-        exitPackage = new NetPackage();
+        NetPackage exitPackage = new NetPackage();
         exitPackage.Header = 0xBD;
         exitPackage.SessionId = SessionId;
         exitPackage.MessageId = DateTime.Now.Millisecond;
@@ -3778,9 +3739,7 @@ public class MatchScene : MonoBehaviour
     {
         if (GameDataManager.getInstance().MatchInfo.matchType == 2)
         {
-            NetPackage GetCommonPlayerRecordsState;
-
-            GetCommonPlayerRecordsState = new NetPackage();
+            NetPackage GetCommonPlayerRecordsState = new NetPackage();
             GetCommonPlayerRecordsState.Header = 0xBD;
             GetCommonPlayerRecordsState.SessionId = SessionId;
             GetCommonPlayerRecordsState.MessageId = DateTime.Now.Millisecond;

@@ -280,8 +280,7 @@ namespace DorvoMex.Player
 
             playerOfflineHandler = new PlayerOfflineHandlerDelegate(delegate(NetPackage packet)
             {
-                ResponseData<Game3DData> data = null;
-                data = JsonUtility.FromJson<ResponseData<Game3DData>>(packet.Content);
+                ResponseData<Game3DData> data = JsonUtility.FromJson<ResponseData<Game3DData>>(packet.Content);
                 OnRaiseEvent(new NetworkPlayerEventArgs(NetworkAgentAction.Offline, data.data));
             });
             agent.PlayerOfflineHandler += playerOfflineHandler;
