@@ -379,7 +379,7 @@ public class MatchScene : MonoBehaviour
             ResponseData<SyncTime> resp =
                 JsonUtility.FromJson<ResponseData<SyncTime>>(packet.Content);
             syncTimes++;
-            fixedSeconds = resp.data.t3 - (int) resp.data.t1;
+            fixedSeconds = resp.data.t3 - resp.data.t1;
 
             if (syncTimes >= 3)
             {
@@ -462,8 +462,6 @@ public class MatchScene : MonoBehaviour
 
                 if (response.data.matchInfo.gameStatus == 0)
                 {
-                    RankUser currentUser = GameDataManager.getInstance().CurrentPlayer;
-
                     foreach (RankUser rankUser in response.data.playerList)
                     {
                         RankUser new_user = rankUser.Clone() as RankUser;
@@ -1006,15 +1004,15 @@ public class MatchScene : MonoBehaviour
 
         GameObject player = Instantiate(BikerPrefabs[user.cloth], user.p, user.rotation);
 
-        Transform plan = player.transform;
+        Transform playerTransform = player.transform;
 
         GameRacer racer =
-            plan.gameObject.AddComponent<GameRacer>();
+            playerTransform.gameObject.AddComponent<GameRacer>();
         racer.scene = this;
 
         GamePlayer gamePlayer = new GamePlayer();
         gamePlayer.user = user;
-        gamePlayer.transform = plan;
+        gamePlayer.transform = playerTransform;
         gamePlayer.speed = speed;
         gamePlayer.steer = steer;
         gamePlayer.cadence = cadence;
@@ -1030,7 +1028,7 @@ public class MatchScene : MonoBehaviour
         gamePlayer.maxSpeed = 0;
         gamePlayer.cadCount = gamePlayer.powerCount = gamePlayer.heartCount = 0;
 
-        plan.localScale = new Vector3(playerScale, playerScale, playerScale);
+        playerTransform.localScale = new Vector3(playerScale, playerScale, playerScale);
 
         racer.Player = gamePlayer;
 
@@ -1039,17 +1037,17 @@ public class MatchScene : MonoBehaviour
 
         playerTable.Add(user.userId + "", gamePlayer);
 
-        plan.forward = user.forward;
+        playerTransform.forward = user.forward;
 
         if (SceneManager.GetActiveScene().buildIndex == 1)
         {
-            plan.localScale = new Vector3(0.65f, 0.65f, 0.65f);
+            playerTransform.localScale = new Vector3(0.65f, 0.65f, 0.65f);
         }
 
-        RouteManager rr = gamePlayer.transform.GetComponent<RouteManager>();
-        rr.gamePlayer = gamePlayer;
-        rr.CalCurrentIndex();
-        rr.OnGroundCheck();
+        RouteManager route = gamePlayer.transform.GetComponent<RouteManager>();
+        route.gamePlayer = gamePlayer;
+        route.CalCurrentIndex();
+        route.OnGroundCheck();
 
         string deviceName = string.Empty;
         string mtsDevice = string.Empty;
@@ -1086,10 +1084,10 @@ public class MatchScene : MonoBehaviour
             Debug.Log("user.devices " + user.nickname + ", " + builder.ToString());
         }
 
-        TextMesh tt = plan.Find("PlayerName").GetComponent<TextMesh>();
-        tt.fontSize = 26;
-        tt.richText = true;
-        tt.text = string.Format("{0} <size=20>{1}{2}</size>", user.nickname, deviceName, mtsDevice);
+        TextMesh mesh = playerTransform.Find("PlayerName").GetComponent<TextMesh>();
+        mesh.fontSize = 26;
+        mesh.richText = true;
+        mesh.text = string.Format("{0} <size=20>{1}{2}</size>", user.nickname, deviceName, mtsDevice);
 
         Debug.Log("added Player:" + user.nickname);
 
@@ -1097,18 +1095,18 @@ public class MatchScene : MonoBehaviour
         {
             playerScript.activeControl = true;
             bikeScript = playerScript;
-            currentBiker = plan;
+            currentBiker = playerTransform;
             playerScript.steer = 0;
-            mainCameraScript.target = plan;
+            mainCameraScript.target = playerTransform;
             mainCameraScript.setPlayerCamera();
 
-            raceTotalDistance = rr.calRaceDistance();
+            raceTotalDistance = route.calRaceDistance();
 
             RaceTime = user.raceTime;
 
-            rr.distance = user.distance;
+            route.distance = user.distance;
 
-            rr.loopTime = user.loopTime;
+            route.loopTime = user.loopTime;
             StartCoroutine(GameStartAction());
             currentGamePlayer = gamePlayer;
             MatchJudge.getInstance().MainPlayer = gamePlayer;
@@ -1125,7 +1123,7 @@ public class MatchScene : MonoBehaviour
     public void addUserPosition(GamePlayer user)
     {
         RectTransform newBeacon =
-            (RectTransform) Instantiate(playerBeaconPrefab);
+            Instantiate(playerBeaconPrefab);
         newBeacon.SetParent(GameObject.Find("MilesGraph").transform);
         newBeacon.localPosition = new Vector3(0, 4.5f, 0);
         newBeacon.sizeDelta = new Vector2(7, 9);
@@ -1163,9 +1161,9 @@ public class MatchScene : MonoBehaviour
             Transform bikerObj = roleType == 1 ? currentBiker : selectedObTransform;
             if (bikerObj == null) return;
 
-            RouteManager rr = bikerObj.GetComponent<RouteManager>();
+            RouteManager route = bikerObj.GetComponent<RouteManager>();
 
-            racerDistance = rr.distance;
+            racerDistance = route.distance;
 
             dashboard.RefreshDistance(racerDistance);
 
@@ -1177,10 +1175,10 @@ public class MatchScene : MonoBehaviour
     {
         if (player.user.userId != GameDataManager.getInstance().CurrentPlayer.userId)
         {
-            float currentDisatance =
+            float currentDistance =
                 route.calRemindDistance();
 
-            float position = (1f - currentDisatance / raceTotalDistance) * 200 - 100;
+            float position = (1f - currentDistance / raceTotalDistance) * 200 - 100;
         }
     }
 
@@ -1434,8 +1432,6 @@ public class MatchScene : MonoBehaviour
                 int seconds = span.Seconds;
                 int minutes = span.Minutes;
 
-                int ms = span.Seconds;
-
                 if (span < TimeSpan.Zero)
                 {
                     matchTimeText.text = "等待开始比赛中...";
@@ -1443,7 +1439,7 @@ public class MatchScene : MonoBehaviour
                 else
                 {
                     matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", (int) span.TotalHours,
-                        minutes, ms);
+                        minutes, seconds);
                 }
             }
             else
@@ -1629,7 +1625,6 @@ public class MatchScene : MonoBehaviour
                         GameDataManager.getInstance().Power = spd.power;
 
                         GameDataManager.getInstance().Cadence = spd.cadence;
-                        GameDataManager.getInstance().Heart = spd.heart;
 
                         if (playType == PlayType.Single)
                         {
@@ -1924,8 +1919,6 @@ public class MatchScene : MonoBehaviour
 
                                 if (entryResponse.data.matchInfo.gameStatus == 0)
                                 {
-                                    RankUser currentUser = GameDataManager.getInstance().CurrentPlayer;
-
                                     foreach (RankUser rankUser in entryResponse.data.playerList)
                                     {
                                         RankUser new_user = rankUser.Clone() as RankUser;
@@ -2100,8 +2093,6 @@ public class MatchScene : MonoBehaviour
                                     return;
                                 }
 
-                                RankUser currentUser = GameDataManager.getInstance().CurrentPlayer;
-
                                 foreach (RankUser rankUser in readyPlayersResponse.data)
                                 {
                                     RankUser new_user = rankUser.Clone() as RankUser;
@@ -2166,7 +2157,7 @@ public class MatchScene : MonoBehaviour
                                 JsonUtility.FromJson<ResponseData<SyncTime>>(
                                     args.ServerPacket.Content);
                             syncTimes++;
-                            fixedSeconds = syncResponse.data.t3 - (int) syncResponse.data.t1;
+                            fixedSeconds = syncResponse.data.t3 - syncResponse.data.t1;
 
                             if (syncTimes >= 3)
                             {
@@ -2328,9 +2319,8 @@ public class MatchScene : MonoBehaviour
 
     public long GetUnixTimestamp()
     {
-        DateTime FriststTime = new DateTime(1970,1,1);
-        long retval = (DateTime.UtcNow.Ticks - FriststTime.Ticks) / 10000;//除10000调整为13位UnixTime（毫秒），为10位（秒）
-        return retval;
+        DateTime epoch = new DateTime(1970,1,1);
+        return (DateTime.UtcNow.Ticks - epoch.Ticks) / 10000;//除10000调整为13位UnixTime（毫秒），为10位（秒）
     }
 
     void EntryGameCMD()
@@ -2386,7 +2376,7 @@ public class MatchScene : MonoBehaviour
         gameDataPackage.MessageType = 603;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager rr = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
 
         byte[] data = gameDataPackage.ByteData;
 
@@ -2420,7 +2410,7 @@ public class MatchScene : MonoBehaviour
 
         offset = NetPackage.writeFloat(currentBiker.forward.z, data, offset);
 
-        offset = NetPackage.writeInt32(rr.gamePlayer.currentWaypointIndex, data, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, data, offset);
 
         offset = NetPackage.writeInt32(GameDataManager.getInstance().Heart, data, offset);
 
@@ -2456,7 +2446,7 @@ public class MatchScene : MonoBehaviour
         gameDataPackage.MessageType = 622;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager rr = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
 
         byte[] data = gameDataPackage.ByteData;
 
@@ -2490,9 +2480,9 @@ public class MatchScene : MonoBehaviour
 
         offset = NetPackage.writeFloat(currentBiker.forward.z, data, offset);
 
-        offset = NetPackage.writeInt32(rr.gamePlayer.currentWaypointIndex, data, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, data, offset);
 
-        offset = NetPackage.writeInt32(rr.wayManagerIndex, data, offset);
+        offset = NetPackage.writeInt32(route.wayManagerIndex, data, offset);
 
         gameDataPackage.populateNetPackage();
 
@@ -2612,21 +2602,21 @@ public class MatchScene : MonoBehaviour
     {
         startGameBtn.gameObject.SetActive(false);
 
-        NetPackage stopPackage = new NetPackage();
-        stopPackage.Header = 0xBD;
-        stopPackage.SessionId = SessionId;
-        stopPackage.MessageId = DateTime.Now.Millisecond;
-        stopPackage.MessageType = 601;
-        stopPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
+        NetPackage startPackage = new NetPackage();
+        startPackage.Header = 0xBD;
+        startPackage.SessionId = SessionId;
+        startPackage.MessageId = DateTime.Now.Millisecond;
+        startPackage.MessageType = 601;
+        startPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] sd = new byte[4];
         NetPackage.writeInt32(
             GameDataManager.getInstance().MatchID, sd, 0);
-        stopPackage.ByteData = sd;
+        startPackage.ByteData = sd;
 
-        stopPackage.populateNetPackage();
+        startPackage.populateNetPackage();
 
         NetworkManager.getInstance()
-            .SendServerMessage(stopPackage.netPackageBytes());
+            .SendServerMessage(startPackage.netPackageBytes());
     }
 
     public void RestartGame()
@@ -2758,23 +2748,23 @@ public class MatchScene : MonoBehaviour
             DistancePointContainer.gameObject
                 .GetComponentsInChildren(typeof(Transform)));
 
-        List<Transform> newarry = new List<Transform>();
+        List<Transform> transforms = new List<Transform>();
 
         foreach (Component o in array)
         {
-            newarry.Add((Transform) o);
+            transforms.Add((Transform) o);
         }
 
-        newarry.Remove(DistancePointContainer.gameObject.transform);
+        transforms.Remove(DistancePointContainer.gameObject.transform);
 
-        newarry.Sort(delegate(Transform a, Transform b)
+        transforms.Sort(delegate(Transform a, Transform b)
         {
             Int16 ia = Convert.ToInt16(a.name);
             Int16 ib = Convert.ToInt16(b.name);
 
             return ia.CompareTo(ib);
         });
-        Transform[] children = newarry.ToArray();
+        Transform[] children = transforms.ToArray();
         for (int i = 0; i < children.Length - 1; i++)
         {
             if (children[i + 1] != null)
@@ -2794,12 +2784,12 @@ public class MatchScene : MonoBehaviour
     private void SetupSplineInterpolator(
         SplineInterpolator interp, Transform[] trans)
     {
-        bool isCLosed = false;
+        bool isClosed = false;
         float wrapValue = 5f;
         eOrientationMode mode = eOrientationMode.NODE;
 
         interp.Reset();
-        float step = isCLosed
+        float step = isClosed
             ? wrapValue / trans.Length
             : wrapValue / (trans.Length - 1);
         int cnt = 0;
@@ -2819,7 +2809,7 @@ public class MatchScene : MonoBehaviour
                 }
                 else
                 {
-                    if (isCLosed)
+                    if (isClosed)
                     {
                         rot = Quaternion.LookRotation(
                             trans[0].position - trans[cnt].position,
@@ -2834,7 +2824,7 @@ public class MatchScene : MonoBehaviour
                     new Vector2(0, 1));
             }
         }
-        if (isCLosed) interp.SetAutoCloseMode(step * cnt);
+        if (isClosed) interp.SetAutoCloseMode(step * cnt);
     }
 
     private Transform[] GetChildTransforms(
@@ -2849,16 +2839,16 @@ public class MatchScene : MonoBehaviour
             new List<Component>(RootTransform
                 .GetComponentsInChildren(typeof(Transform)));
 
-        List<Transform> newarry = new List<Transform>();
+        List<Transform> transforms = new List<Transform>();
 
         foreach (Component o in array)
         {
-            newarry.Add((Transform) o);
+            transforms.Add((Transform) o);
         }
 
-        newarry.Remove(RootTransform.transform);
+        transforms.Remove(RootTransform.transform);
 
-        newarry.Sort(delegate(Transform a, Transform b)
+        transforms.Sort(delegate(Transform a, Transform b)
         {
             int ia = Convert.ToInt32(a.name);
             int ib = Convert.ToInt32(b.name);
@@ -2866,9 +2856,7 @@ public class MatchScene : MonoBehaviour
             return ia.CompareTo(ib);
         });
 
-        Transform[] results = newarry.ToArray();
-
-        return results;
+        return transforms.ToArray();
     }
 
     IEnumerator loadNotice()
@@ -3034,7 +3022,7 @@ public class MatchScene : MonoBehaviour
             {
                 if (!IsCircular)
                 {
-                    StartCoroutine(CloseNetworkAndQuit2());
+                    StartCoroutine(CloseNetworkAndQuitLater());
                 }
             }
         }
@@ -3060,7 +3048,7 @@ public class MatchScene : MonoBehaviour
         }
     }
 
-    protected IEnumerator CloseNetworkAndQuit2()
+    protected IEnumerator CloseNetworkAndQuitLater()
     {
         yield return new WaitForSeconds(1f);
 
@@ -3386,8 +3374,8 @@ public class MatchScene : MonoBehaviour
 
                 selectedObTransform = g.transform;
 
-                RouteManager rrr = g.transform.GetComponent<RouteManager>();
-                raceTotalDistance = rrr.calRaceDistance();
+                RouteManager route = g.transform.GetComponent<RouteManager>();
+                raceTotalDistance = route.calRaceDistance();
 
                 return true;
             }
@@ -3407,20 +3395,20 @@ public class MatchScene : MonoBehaviour
         {
             GameObject canvas = GameObject.Find("Canvas");
 
-            GameObject newCC =
+            GameObject dialog =
                 Instantiate(gameOverPrefab, canvas.transform);
 
-            RectTransform rectTT = (RectTransform) newCC.transform;
+            RectTransform dialogTransform = (RectTransform) dialog.transform;
 
-            rectTT.anchoredPosition = new Vector2(0.5f, 0.5f);
-            rectTT.anchoredPosition3D = new Vector3(0.5f, 0.5f, 0);
-            rectTT.sizeDelta = new Vector2(1669, 955);
-            rectTT.localScale = new Vector3(1, 1, 1);
+            dialogTransform.anchoredPosition = new Vector2(0.5f, 0.5f);
+            dialogTransform.anchoredPosition3D = new Vector3(0.5f, 0.5f, 0);
+            dialogTransform.sizeDelta = new Vector2(1669, 955);
+            dialogTransform.localScale = new Vector3(1, 1, 1);
 
             GameResultDialog script =
-                newCC.GetComponent<GameResultDialog>();
+                dialog.GetComponent<GameResultDialog>();
 
-            gameResultData = rectTT;
+            gameResultData = dialogTransform;
 
             script.exitBtn.onClick.AddListener(delegate
             {
@@ -3462,7 +3450,7 @@ public class MatchScene : MonoBehaviour
                 script.restartBtn.gameObject.SetActive(false);
             }
 
-            script.fillGameResult(DorvoMex.Race.MatchJudge.getInstance().MainPlayer); 
+            script.fillGameResult(MatchJudge.getInstance().MainPlayer); 
         }
         else
         {
@@ -3470,65 +3458,65 @@ public class MatchScene : MonoBehaviour
 
             GameResultDialog script =
                 gameResultData.GetComponent<GameResultDialog>();
-            script.fillGameResult(DorvoMex.Race.MatchJudge.getInstance().MainPlayer);
+            script.fillGameResult(MatchJudge.getInstance().MainPlayer);
         }
 
         if (showCancel)
         {
-            GameResultDialog script2 =
+            GameResultDialog script =
                 gameResultData.GetComponent<GameResultDialog>();
-            script2.cancelBtn.gameObject.SetActive(true);
-            script2.restartBtn.gameObject.SetActive(false);
-            script2.titleText.text = "比赛数据";
+            script.cancelBtn.gameObject.SetActive(true);
+            script.restartBtn.gameObject.SetActive(false);
+            script.titleText.text = "比赛数据";
 
 
-            script2.exitBtn.onClick.RemoveAllListeners();
-            script2.exitBtn.onClick.AddListener(delegate
+            script.exitBtn.onClick.RemoveAllListeners();
+            script.exitBtn.onClick.AddListener(delegate
             {
                 CloseAppAction();
             });
 
             if (GameDataManager.getInstance().MatchInfo.matchType != 2)
             {
-                script2.listTitleText.text = "排名";
+                script.listTitleText.text = "排名";
             }
             else
             {
-                script2.listTitleText.text = "历史成绩";
+                script.listTitleText.text = "历史成绩";
             }
         }
         else
         {
-            GameResultDialog script2 =
+            GameResultDialog script =
                 gameResultData.GetComponent<GameResultDialog>();
-            script2.cancelBtn.gameObject.SetActive(false);
-            script2.restartBtn.gameObject.SetActive(false);
-            script2.titleText.text = "比赛结束";
+            script.cancelBtn.gameObject.SetActive(false);
+            script.restartBtn.gameObject.SetActive(false);
+            script.titleText.text = "比赛结束";
 
             if (GameDataManager.getInstance().MatchID != 0)
             {
                 if (GameDataManager.getInstance().CurrentPlayer.userId ==
                     GameDataManager.getInstance().MatchInfo.userId)
                 {
-                    script2.restartBtn.gameObject.SetActive(true);
+                    script.restartBtn.gameObject.SetActive(true);
                 }
                 else
                 {
-                    script2.restartBtn.gameObject.SetActive(false);
+                    script.restartBtn.gameObject.SetActive(false);
                 }
             }
             else
             {
-                script2.restartBtn.gameObject.SetActive(false);
+                script.restartBtn.gameObject.SetActive(false);
             }
 
             if (GameDataManager.getInstance().MatchInfo.matchType != 2)
             {
-                script2.listTitleText.text = "排名列表";
+                script.listTitleText.text = "排名列表";
             }
             else
             {
-                script2.listTitleText.text = "历史成绩";
+                script.listTitleText.text = "历史成绩";
             }
         }
 
@@ -3593,24 +3581,24 @@ public class MatchScene : MonoBehaviour
 
     private void RefreshPlayersAroundMe()
     {
-        Transform ct = roleType == 1 ? currentBiker : selectedObTransform;
+        Transform bikerObj = roleType == 1 ? currentBiker : selectedObTransform;
 
-        if (ct == null)
+        if (bikerObj == null)
         {
             return;
         }
 
-        int cuserid = roleType == 1 ? currentGamePlayer.user.userId : selectedObPlayer.user.userId;
+        int currentUserId = roleType == 1 ? currentGamePlayer.user.userId : selectedObPlayer.user.userId;
 
         visiblePlayers.RemoveAll(player =>
         {
-            if (cuserid == player.user.userId)
+            if (currentUserId == player.user.userId)
             {
                 return false;
             }
 
             float distance =
-                Vector3.Distance(player.position, ct.position);
+                Vector3.Distance(player.position, bikerObj.position);
 
             if (distance > 200 || distance < -100)
             {
@@ -3623,8 +3611,6 @@ public class MatchScene : MonoBehaviour
 
         RemovePlayers();
 
-        ArrayList ads = new ArrayList();
-
         bool found = false;
 
         for (int i = 0;
@@ -3633,15 +3619,15 @@ public class MatchScene : MonoBehaviour
         {
             RankUser user = GameDataManager.getInstance().PlayerList[i];
 
-            float distance = Vector3.Distance(user.p, ct.position);
+            float distance = Vector3.Distance(user.p, bikerObj.position);
 
             found = false;
 
             for (int j = 0; j < visiblePlayers.Count; j++)
             {
-                GamePlayer ppp = visiblePlayers[j];
+                GamePlayer visiblePlayer = visiblePlayers[j];
 
-                if (ppp.user.userId == user.userId)
+                if (visiblePlayer.user.userId == user.userId)
                 {
                     found = true;
                     break;
@@ -3739,18 +3725,17 @@ public class MatchScene : MonoBehaviour
     {
         if (GameDataManager.getInstance().MatchInfo.matchType == 2)
         {
-            NetPackage GetCommonPlayerRecordsState = new NetPackage();
-            GetCommonPlayerRecordsState.Header = 0xBD;
-            GetCommonPlayerRecordsState.SessionId = SessionId;
-            GetCommonPlayerRecordsState.MessageId = DateTime.Now.Millisecond;
-            GetCommonPlayerRecordsState.MessageType = (int) MessageType.CMD_3D_GAME_RECORDS;
-            GetCommonPlayerRecordsState.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
+            NetPackage recordsPackage = new NetPackage();
+            recordsPackage.Header = 0xBD;
+            recordsPackage.SessionId = SessionId;
+            recordsPackage.MessageId = DateTime.Now.Millisecond;
+            recordsPackage.MessageType = (int) MessageType.CMD_3D_GAME_RECORDS;
+            recordsPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
             byte[] sd = new byte[4];
-            int offset =
-                NetPackage.writeInt32(GameDataManager.getInstance().MatchID, sd, 0);
-            GetCommonPlayerRecordsState.ByteData = sd;
-            GetCommonPlayerRecordsState.populateNetPackage();
-            NetworkManager.getInstance().SendServerMessage(GetCommonPlayerRecordsState.netPackageBytes());
+            NetPackage.writeInt32(GameDataManager.getInstance().MatchID, sd, 0);
+            recordsPackage.ByteData = sd;
+            recordsPackage.populateNetPackage();
+            NetworkManager.getInstance().SendServerMessage(recordsPackage.netPackageBytes());
         }
     }
 
@@ -3821,14 +3806,14 @@ public class MatchScene : MonoBehaviour
         GameObject background = graph.Find("Background").gameObject;
         background.SetActive(false);
 
-        List<Vector2> diatanceAltitudeList = new List<Vector2>();
-        List<Vector2> _distancesAndAltitudes = currentBiker.GetComponent<RouteManager>().distancesAndAltitudes;
-        for (int point = 0; point < _distancesAndAltitudes.Count; point++)
+        List<Vector2> distanceAltitudeList = new List<Vector2>();
+        List<Vector2> distancesAndAltitudes = currentBiker.GetComponent<RouteManager>().distancesAndAltitudes;
+        for (int point = 0; point < distancesAndAltitudes.Count; point++)
         {
-            Vector2 distanceAndAltitude = _distancesAndAltitudes[point];
-            diatanceAltitudeList.Add(new Vector2(point,distanceAndAltitude.y + baseHeight));
+            Vector2 distanceAndAltitude = distancesAndAltitudes[point];
+            distanceAltitudeList.Add(new Vector2(point,distanceAndAltitude.y + baseHeight));
         }
-        totalSeries.pointValues.SetList(diatanceAltitudeList);
+        totalSeries.pointValues.SetList(distanceAltitudeList);
         
         currentPlayerSeries = milesGraph.addSeries();
         currentPlayerSeries.hidePoints = true;
@@ -3850,21 +3835,21 @@ public class MatchScene : MonoBehaviour
 
         if (bikerObj == null) return;
 
-        RouteManager rr = bikerObj.GetComponent<RouteManager>();
+        RouteManager route = bikerObj.GetComponent<RouteManager>();
 
-        if (rr.m_CurrentWaypointIndex == 0)
+        if (route.m_CurrentWaypointIndex == 0)
         {
             currentPlayerSeries.pointValues.list.Clear();
         }
 
-        List<Vector2> _distancesAndAltitudes = rr.distancesAndAltitudes;
-        GameObject point = totalSeries.getPoints()[rr.m_CurrentWaypointIndex];
+        List<Vector2> distancesAndAltitudes = route.distancesAndAltitudes;
+        GameObject point = totalSeries.getPoints()[route.m_CurrentWaypointIndex];
         myBeacon.position = new Vector3(point.transform.position.x,
             point.transform.position.y + 10, point.transform.position.z);
         List<Vector3> currentPoints = new List<Vector3>();
-        for (int point1 = 0; point1 < _distancesAndAltitudes.Count; point1++)
+        for (int i = 0; i < distancesAndAltitudes.Count; i++)
         {
-            currentPoints.Add(new Vector3(point1, _distancesAndAltitudes[point1].y, 0));
+            currentPoints.Add(new Vector3(i, distancesAndAltitudes[i].y, 0));
         }
     }
 
@@ -3927,7 +3912,7 @@ public class MatchScene : MonoBehaviour
             new System.Security.Cryptography.MD5CryptoServiceProvider();
 
         byte[] OutBytes =
-            md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(rawString));
+            md5.ComputeHash(Encoding.UTF8.GetBytes(rawString));
 
         string OutString = "";
 
@@ -3945,7 +3930,7 @@ public class MatchScene : MonoBehaviour
                 webURL + "?t=addQXRecord",
                 form);
 
-        yield return (act);
+        yield return act;
 
         if (!string.IsNullOrEmpty(act.error))
         {
@@ -3978,7 +3963,7 @@ public class MatchScene : MonoBehaviour
                 }
                 else
                 {
-                    StartCoroutine(CloseNetworkAndQuit2());
+                    StartCoroutine(CloseNetworkAndQuitLater());
                 }
             }
         }
