@@ -450,7 +450,7 @@ public class MatchScene : MonoBehaviour
                     else
                     {
                         topRankController2.totalMiles =
-                            waypointmanager.TotalMiles2() * response.data.matchInfo.matchLoop;
+                            waypointmanager.OpenTrackMiles() * response.data.matchInfo.matchLoop;
                     }
                 }
                 else if (response.data.matchInfo.matchType == 3)

@@ -47,10 +47,10 @@ public class WayPointManager : MonoBehaviour
     public float TotalMiles()
     {
         List<Transform> points = GetWaypoints();
-        return TotalMiles2() + Vector3.Distance(points[points.Count - 1].position, points[0].position);
+        return OpenTrackMiles() + Vector3.Distance(points[points.Count - 1].position, points[0].position);
     }
 
-    public float TotalMiles2()
+    public float OpenTrackMiles()
     {
         List<Transform> points = GetWaypoints();
         float length = 0;

@@ -39,7 +39,7 @@ public class RaceObjectTests
     {
         WayPointManager track = Square();
         Assert.Equal(400f, track.TotalMiles(), 2);
-        Assert.Equal(300f, track.TotalMiles2(), 2);
+        Assert.Equal(300f, track.OpenTrackMiles(), 2);
 
         GameObject bike = Bike("Rider", true);
         RouteManager route = bike.GetComponent<RouteManager>();

@@ -287,7 +287,7 @@ namespace DorvoMex.Player
 
             // This handler is public and used for every rider's data. Only data with this player's
             // userId updates local stats. Everything else is forwarded as a Data event.
-            handlePlayerGameData = new GameDataHandlerDelegate(delegate(TELVERIAGameKit.Entites.Game3DData data)
+            handlePlayerGameData = new GameDataHandlerDelegate(delegate(Game3DData data)
             {
                 // Receiving any data pushes back the two-second idle reset in Update.
                 playerDataSendTimer = 2;
@@ -328,11 +328,11 @@ namespace DorvoMex.Player
             });
             agent.SpawnPlayerHandler += spawnPlayerHandler;
 
-            matchRealtimeRankHandler = new MatchRealtimeRankHandlerDelegate(delegate(TELVERIAGameKit.Entites.NetPackage packet)
+            matchRealtimeRankHandler = new MatchRealtimeRankHandlerDelegate(delegate(NetPackage packet)
             {
                 if (packet.Content != null)
                 {
-                    TELVERIAGameKit.Entites.ResponseData<List<FinalRankUser>> responseData = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(packet.Content);
+                    ResponseData<List<FinalRankUser>> responseData = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(packet.Content);
                     OnRaiseEvent(new NetworkPlayerEventArgs(NetworkAgentAction.RealtimeRank, responseData.data));
                 }
             });
@@ -522,11 +522,10 @@ namespace DorvoMex.Player
 
         public long GetUnixTimestamp()
         {
-            DateTime d1 = new DateTime(1970, 1, 1);
+            DateTime epoch = new DateTime(1970, 1, 1);
             // A tick is 100 ns, so dividing by 10000 gives milliseconds since 1970 UTC. For
             // example, 1 s after the epoch is 10,000,000 ticks, which gives 1000.
-            long tick = (DateTime.UtcNow.Ticks - d1.Ticks) / 10000;
-            return tick;
+            return (DateTime.UtcNow.Ticks - epoch.Ticks) / 10000;
         }
 
         private void EntryGameCMD()
@@ -653,7 +652,7 @@ namespace DorvoMex.Player
             netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RECORDS;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[4];
-            int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
+            NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
             netPackage.ByteData = content;
             netPackage.populateNetPackage();
             agent.NetworkManager.SendServerMessage(netPackage.netPackageBytes());
@@ -702,7 +701,7 @@ namespace DorvoMex.Player
             netPackage.MessageType = (int)MessageType.CMD_3D_GAME_RANK_LIST;
             netPackage.UserId = this.Player.user.userId;
             byte[] content = new byte[4];
-            int index = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
+            NetPackage.writeInt32(GameDataManager.getInstance().MatchID, content, 0);
             netPackage.ByteData = content;
             netPackage.populateNetPackage();
             agent.NetworkManager.SendServerMessage(netPackage.netPackageBytes());
@@ -897,7 +896,7 @@ namespace DorvoMex.Player
             bikeScript.steer = 0;
         }
 
-        private void RecordGameData(TELVERIAGameKit.Entites.Game3DData updateData)
+        private void RecordGameData(Game3DData updateData)
         {
             // Stats are recorded only for the bike this client controls.
             if (!this.bikeScript.activeControl)
@@ -917,7 +916,7 @@ namespace DorvoMex.Player
             this.Player.speedCount += updateData.speed;
             if (bikeScript.deviceSpeed > this.Player.maxSpeed)
             {
-                this.Player.maxSpeed = (float)bikeScript.deviceSpeed;
+                this.Player.maxSpeed = bikeScript.deviceSpeed;
             }
             if (bikeScript.cad > this.Player.maxCad)
             {
