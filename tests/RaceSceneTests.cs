@@ -1,4 +1,4 @@
-// Race scene jobs (J1-J9), through MatchScene as the example's scene joins it, on the stand-ins; and the rules they rest on.
+// Race scene jobs from start-up to the race, through MatchScene as the example's scene joins it, on the stand-ins; and the rules they rest on.
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
@@ -12,7 +12,7 @@ using UnityEngine.UI;
 using Xunit;
 
 [Collection("engine")]
-public class RaceSceneTests
+public partial class RaceSceneTests
 {
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
@@ -28,7 +28,7 @@ public class RaceSceneTests
 
     private static int Count(Stage stage, int type) => stage.Server.Received.Count(m => m.userId == 1001 && m.type == type);
 
-    // The creator's start with a one-step countdown (tests other than J6 need a race, not the count).
+    // The creator's start with a one-step countdown (tests other than the start's need a race, not the count).
     private static BikeControl Race(Stage stage, MatchScene scene)
     {
         stage.Until(() => GameObject.Find("StartGameBtn") != null);
@@ -39,7 +39,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J01_StartUpTakesTheHelloAndJoinsTheMatchPortOrTheParkPort()
+    public void StartUpTakesTheHelloAndJoinsTheMatchPortOrTheParkPort()
     {
         foreach (int type in new[] { 1, 2 })
         {
@@ -55,7 +55,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J02_HandshakeSyncsThreeTimesThenEntersAndKeepsAlive()
+    public void HandshakeSyncsThreeTimesThenEntersAndKeepsAlive()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -71,7 +71,7 @@ public class RaceSceneTests
 
     // NetworkErrHandler's text for each refusal status, in the info dialog; its button quits.
     [Fact]
-    public void J03_RefusedEntryShowsTheStatusTextAndItsButtonQuits()
+    public void RefusedEntryShowsTheStatusTextAndItsButtonQuits()
     {
         string[] texts = { "比赛已经开始", "比赛已经结束", "比赛已经正式开始", "比赛人数已满" };
         for (int i = 0; i < texts.Length; i++)
@@ -88,7 +88,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J04_WaitingMatchSpawnsRidersWithNamesAndRowsAndShowsWaitOrCountdownAndTheCreatorsStart()
+    public void WaitingMatchSpawnsRidersWithNamesAndRowsAndShowsWaitOrCountdownAndTheCreatorsStart()
     {
         using (Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31", "1002:Bob:1:11,31"))
         using (Rival bob = new Rival(1002))
@@ -114,7 +114,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J05_LateEntryPlacesRidersAtTheirReportedPositions()
+    public void LateEntryPlacesRidersAtTheirReportedPositions()
     {
         using Stage stage = new Stage(new RaceServer { GameStatus = 1, Distance = 0 }, "1001:Alice:0:31", "1002:Bob:1:31");
         using Rival bob = new Rival(1002);
@@ -127,9 +127,9 @@ public class RaceSceneTests
         Assert.True(Near(At("Biker1(Clone)"), At("SpawnPoint0")));
     }
 
-    // J6 with the countdown's false start: pedalling at zero shows 抢跑 and holds the bike until the rider stops.
+    // The start, with the countdown's false start: pedalling at zero shows 抢跑 and holds the bike until the rider stops.
     [Fact]
-    public void J06_StartCountsDownThenStartsReleasesAndClocksAndAFalseStartHoldsTheBike()
+    public void StartCountsDownThenStartsReleasesAndClocksAndAFalseStartHoldsTheBike()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 0 }, "1001:Alice:0:31");
         MatchScene scene = Scenes.BuildRace();
@@ -159,7 +159,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J07_RidingMovesTheBikeSendsDataAndFillsDashboardGraphAndTopRank()
+    public void RidingMovesTheBikeSendsDataAndFillsDashboardGraphAndTopRank()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 0 }, "1001:Alice:0:31");
         MatchScene scene = Scenes.BuildRace();
@@ -181,7 +181,7 @@ public class RaceSceneTests
     }
 
     [Fact]
-    public void J08_OtherRidersJoinRideDropOutExitAndSpawnInAPark()
+    public void OtherRidersJoinRideDropOutExitAndSpawnInAPark()
     {
         using (Stage stage = new Stage(new RaceServer { Distance = 0 }, "1001:Alice:0:31", "1002:Bob:1:31", "1003:Carol:2:31"))
         {
@@ -220,7 +220,7 @@ public class RaceSceneTests
 
     // CheckPlayerSpeedZero: the race data dialog after more than three seconds at zero, not before.
     [Fact]
-    public void J09_SpeedZeroOverThreeSecondsShowsRaceDataThatCancelOrPedallingHides()
+    public void SpeedZeroOverThreeSecondsShowsRaceDataThatCancelOrPedallingHides()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 0 }, "1001:Alice:0:31");
         MatchScene scene = Scenes.BuildRace();

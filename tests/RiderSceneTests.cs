@@ -1,4 +1,4 @@
-// Rider scene jobs (J20-J27), through NetworkPlayer as the example's rider scene joins it, on the stand-ins.
+// Rider scene jobs, through NetworkPlayer as the example's rider scene joins it, on the stand-ins.
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -57,7 +57,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J20_StartSyncsThreeTimesEntersKeepsAliveAndSendsDataEachSecondOnlyWhileStarted()
+    public void StartSyncsThreeTimesEntersKeepsAliveAndSendsDataEachSecondOnlyWhileStarted()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:11,31");
         GameDataManager.getInstance().FixedSeconds = int.MinValue;
@@ -82,7 +82,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J21_ServerPushesBecomeEventsAndTheHostsDriveMatchJudge()
+    public void ServerPushesBecomeEventsAndTheHostsDriveMatchJudge()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1002, MatchType = 2, Distance = 3 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
@@ -122,7 +122,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J21_RefusedEntryClosesTheLink()
+    public void RefusedEntryClosesTheLink()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, EntryStatus = -1 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage, wait: false);
@@ -134,7 +134,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J21_OnlyTheHostFeedsMatchJudge()
+    public void OnlyTheHostFeedsMatchJudge()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1002 }, "1001:Alice:0:31");
         GameDataManager.getInstance().FixedSeconds = int.MinValue;
@@ -150,7 +150,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J22_OwnEchoSetsStatsAndRecordsOtherRidersRaiseData()
+    public void OwnEchoSetsStatsAndRecordsOtherRidersRaiseData()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:11,31");
         NetworkPlayer rider = Enter(stage);
@@ -172,7 +172,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J23_RidingRulesHoldStillEstimateCadenceClampAndIdleReset()
+    public void RidingRulesHoldStillEstimateCadenceClampAndIdleReset()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
@@ -201,7 +201,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J24_LapsCountOnlyWhileStartedReportOver120sFinishAndSlopeShows()
+    public void LapsCountOnlyWhileStartedReportOver120sFinishAndSlopeShows()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, MatchLoop = 2 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
@@ -229,7 +229,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J25_RequestsReachTheServerAndTheirAnswersComeBackAsEvents()
+    public void RequestsReachTheServerAndTheirAnswersComeBackAsEvents()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
@@ -255,7 +255,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J26_EachWaypointChangeMovesTheBeacon()
+    public void EachWaypointChangeMovesTheBeacon()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);
@@ -269,7 +269,7 @@ public class RiderSceneTests
     }
 
     [Fact]
-    public void J27_LeavingUnhooksStopsSendsAndClosesTheLink()
+    public void LeavingUnhooksStopsSendsAndClosesTheLink()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         NetworkPlayer rider = Enter(stage);

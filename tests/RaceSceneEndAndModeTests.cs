@@ -1,4 +1,5 @@
-// Race scene jobs J10-J19, through MatchScene as the example's scene joins it, on the stand-ins.
+// Race scene jobs, the race's end and the other ways to take part: result, restart, observer, park, network trouble,
+// exit, ride alone; and the notice, the track measure and VR. Through MatchScene as the example's scene joins it, on the stand-ins.
 using System.Linq;
 using System.Reflection;
 using TELVERIAGameKit;
@@ -8,8 +9,7 @@ using UnityEngine.VR;
 using VRStandardAssets.Utils;
 using Xunit;
 
-[Collection("engine")]
-public class RaceScene2Tests
+public partial class RaceSceneTests
 {
     // A one-step countdown: these jobs need a race, not the count.
     private static MatchScene Quick(MatchScene scene)
@@ -34,7 +34,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J10_RaceEndShowsTheResultWithTheFinalRankingSends602PostsTheRecordAndItsExitQuits()
+    public void RaceEndShowsTheResultWithTheFinalRankingSends602PostsTheRecordAndItsExitQuits()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 5 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -52,7 +52,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J11_CreatorsRestartClearsTheSceneAndEntersAgainFromZero()
+    public void CreatorsRestartClearsTheSceneAndEntersAgainFromZero()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 5 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -71,7 +71,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J12_ObserverEntryFromTheRoleSelectorThenATapOnARankRowFollowsThatRider()
+    public void ObserverEntryFromTheRoleSelectorThenATapOnARankRowFollowsThatRider()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001, Distance = 5 }, "1002:Bob:1:31", "1001:Alice:0:31");
         using Rival alice = new Rival(1001);
@@ -110,7 +110,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J13_ParkShowsTheWeekLapRankAndTheResultDialogsLapRecordsAndWeekRank()
+    public void ParkShowsTheWeekLapRankAndTheResultDialogsLapRecordsAndWeekRank()
     {
         RaceServer park = new RaceServer { MatchId = 7, MatchType = 2, GameStatus = 1, Distance = 0 };
         using Stage stage = new Stage(park, "1001:Alice:0:31", "1002:Bob:1:31");
@@ -131,7 +131,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J14_LostLinkShowsTheDisconnectDialogReconnectEntersAgainARefusedLinkShowsTheInfoDialog()
+    public void LostLinkShowsTheDisconnectDialogReconnectEntersAgainARefusedLinkShowsTheInfoDialog()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -149,7 +149,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J15_DashboardExitAsksThenConfirmSendsTheExitAndQuits()
+    public void DashboardExitAsksThenConfirmSendsTheExitAndQuits()
     {
         using Stage stage = new Stage(new RaceServer { Creator = 1001 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -166,7 +166,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J16_RideAloneCountsDownRidesOnReadingsAndItsExitPostsTheResultAndQuits()
+    public void RideAloneCountsDownRidesOnReadingsAndItsExitPostsTheResultAndQuits()
     {
         using Stage stage = new Stage(new RaceServer(), "1001:Alice:0:31:0");
         MatchScene ms = Quick(Scenes.BuildRace());
@@ -186,7 +186,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J17_TheMatchsNoticeFromTheWebServerShowsInTheNoticePanel()
+    public void TheMatchsNoticeFromTheWebServerShowsInTheNoticePanel()
     {
         using Stage stage = new Stage(new RaceServer { MatchId = 7 }, "1001:Alice:0:31");
         Scenes.BuildRace();
@@ -195,7 +195,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J18_DistancePointsFollowTheSplineToTheFinishAndTheRaceLengthIsLogged()
+    public void DistancePointsFollowTheSplineToTheFinishAndTheRaceLengthIsLogged()
     {
         using Stage stage = new Stage(new RaceServer(), "1001:Alice:0:31");
         MatchScene ms = Scenes.BuildRace();
@@ -219,7 +219,7 @@ public class RaceScene2Tests
     }
 
     [Fact]
-    public void J19_VREnabledLoadsTheDesktopVRDeviceAndAVRClickRecentres()
+    public void VREnabledLoadsTheDesktopVRDeviceAndAVRClickRecentres()
     {
         using Stage stage = new Stage(new RaceServer(), "1001:Alice:0:31");
         MatchScene ms = Scenes.BuildRace();
